@@ -1,0 +1,77 @@
+using System;
+using BonkCoop.Steam;
+using BonkCoop.UI;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace BonkCoop
+{
+    /// <summary>
+    /// Puts a "Multiplayer" button on the main menu.
+    /// </summary>
+    public static partial class MultiplayerMenu
+    {
+        private static IntPtr _injectedInto;
+        private static float _nextCheck;
+        private static MainMenu _menu;
+
+        /// <summary>
+        /// When true, coming back to the main menu won't reopen the lobby screen.
+        /// </summary>
+        public static bool SuppressAutoOpen;
+
+        /// <summary>
+        /// Called every frame from CoopManager.Update. The costly menu search runs at most twice a
+        /// second.
+        /// </summary>
+        public static void Tick()
+        {
+            // Reopens the lobby screen on the main menu while a lobby is active.
+            if (_menu != null && !SuppressAutoOpen && !MultiplayerScreen.IsOpen && SteamLobby.State != LobbyState.None)
+            {
+                MultiplayerScreen.Open(_menu);
+            }
+
+            if (Time.unscaledTime < _nextCheck)
+            {
+                return;
+            }
+            _nextCheck = Time.unscaledTime + 0.5f;
+
+            // The menu object is rebuilt each time the main menu loads. Comparing native pointers
+            // spots a new instance, and the button is added to it once.
+            MainMenu menu = UnityEngine.Object.FindObjectOfType<MainMenu>();
+            if (menu == null)
+            {
+                return;
+            }
+
+            if (menu.Pointer == _injectedInto)
+            {
+                return;
+            }
+
+            // The button is added only after the Play and Unlocks buttons exist. Until then, the
+            // check is tried again on the next pass.
+            if (menu.btnPlay == null || menu.btnUnlocks == null)
+            {
+                return;
+            }
+
+            _injectedInto = menu.Pointer;
+            _menu = menu;
+            // A new menu clears the suppression, so the lobby screen can open again automatically.
+            SuppressAutoOpen = false;
+
+            try
+            {
+                UiKit.Capture(menu);
+                AddButton(menu);
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogError($"Couldn't add Multiplayer button: {e}");
+            }
+        }
+    }
+}
