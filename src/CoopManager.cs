@@ -276,7 +276,7 @@ namespace BonkCoop
             };
 
             // State is sent unreliably because a lost update is replaced 50 ms later.
-            _transport.Send(packet.Write(), sendReliably: false);
+            _transport.Send(packet.Write(), reliable: false);
             _sent++;
         }
 

@@ -27,7 +27,7 @@ namespace BonkCoop
         public static void Tick()
         {
             // Reopens the lobby screen on the main menu while a lobby is active.
-            if (_menu != null && !SuppressAutoOpen && !MultiplayerScreen.IsOpen && SteamLobby.State != LobbyState.None)
+            if (_menu != null && !SuppressAutoOpen && !MultiplayerScreen.IsOpen && SteamLobby.State != SteamLobby.LobbyState.None)
             {
                 MultiplayerScreen.Open(_menu);
             }
@@ -72,6 +72,29 @@ namespace BonkCoop
             {
                 Plugin.Log.LogError($"Couldn't add Multiplayer button: {e}");
             }
+        }
+
+        /// <summary>
+        /// Copies the Unlocks button into the same column, so the new button looks like the game's
+        /// own. The copy loses the game's scripts, and its click opens the Multiplayer screen.
+        /// </summary>
+        private static void AddButton(MainMenu menu)
+        {
+            Transform source = menu.btnUnlocks.transform;
+            GameObject copy = UnityEngine.Object.Instantiate(source.gameObject, source.parent, false);
+            copy.name = "btnMultiplayer";
+            UiKit.StripGameScripts(copy);
+            UiKit.SetText(copy, "Multiplayer");
+
+            // One step below Unlocks, at the same spacing as Play to Unlocks.
+            copy.transform.SetSiblingIndex(source.GetSiblingIndex() + 1);
+            RectTransform rect = copy.GetComponent<RectTransform>();
+            rect.anchoredPosition += ((RectTransform)source).anchoredPosition - menu.btnPlay.GetComponent<RectTransform>().anchoredPosition;
+
+            Button button = copy.GetComponent<Button>();
+            button.onClick.RemoveAllListeners();
+            button.onClick.AddListener((Action)(() => MultiplayerScreen.Open(menu)));
+            Plugin.Log.LogInfo("Multiplayer button added");
         }
     }
 }

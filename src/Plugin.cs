@@ -14,6 +14,7 @@ namespace BonkCoop
     public class Plugin : BasePlugin
     {
         internal static ManualLogSource Log;
+        internal const string Version = MyPluginInfo.PLUGIN_VERSION;
 
         internal static ConfigEntry<bool> SoloTestMode;
         internal static ConfigEntry<int> FakeLatencyMs;

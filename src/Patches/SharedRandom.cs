@@ -153,6 +153,39 @@ public static class SharedCodeCheck
     [DllImport(Game, CallingConvention = CallingConvention.Cdecl)]
     static extern nint il2cpp_class_get_methods(nint klass, ref nint iter);
 
+    /// <summary>Counts, over every method of every class in the game's images, how many
+    /// method infos hold each native code pointer (the first word of a method info). Where
+    /// GameAssembly can't be loaded, _uses stays null and every hook is applied.</summary>
+    public static void Build()
+    {
+        try
+        {
+            var uses = new Dictionary<nint, int>();
+            nuint count = 0;
+            nint assemblies = il2cpp_domain_get_assemblies(il2cpp_domain_get(), ref count);
+            for (nuint a = 0; a < count; a++)
+            {
+                nint image = il2cpp_assembly_get_image(Marshal.ReadIntPtr(assemblies, (int)a * IntPtr.Size));
+                nuint classes = il2cpp_image_get_class_count(image);
+                for (nuint c = 0; c < classes; c++)
+                {
+                    nint klass = il2cpp_image_get_class(image, c);
+                    nint iter = 0, method;
+                    while ((method = il2cpp_class_get_methods(klass, ref iter)) != 0)
+                    {
+                        nint code = Marshal.ReadIntPtr(method);
+                        if (code != 0) uses[code] = uses.TryGetValue(code, out int n) ? n + 1 : 1;
+                    }
+                }
+            }
+            _uses = uses;
+        }
+        catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+        {
+            Plugin.Log.LogWarning($"Shared code check unavailable ({e.GetType().Name}); every hook is applied");
+        }
+    }
+
     // the static field holding a method's info pointer, referenced by an
     // `ldsfld` in the generated wrapper
     static FieldInfo MethodInfoField(MethodBase method)

@@ -60,6 +60,38 @@ public static partial class EnemySync
     public static bool BlockLocalSpawns =>
         Steam.SteamLobby.InLobby && !Steam.SteamLobby.IsHost && Steam.SteamLobby.Members.Count > 1;
 
+    public static void Tick(ITransport transport, MyPlayer player)
+    {
+        // Only the Steam transport is co-op. In solo test mode _net stays null, so the game's
+        // own enemies are left as they are.
+        var net = transport is SteamTransport ? transport : null;
+        if (!ReferenceEquals(net, _net))
+        {
+            Reset();   // another session: nothing from the old one carries over
+            _net = net;
+        }
+        if (_net == null) return;
+
+        // A new manager (new run scene), a new stage or a changed host role starts the stage's
+        // state over. _helloStage is kept, so peers who said hello for this stage are caught up.
+        var em = EnemyManager.Instance;
+        IntPtr mgr = em != null ? em.Pointer : IntPtr.Zero;
+        int stage = StageByte();
+        if (mgr != _lastManager || stage != _lastStage || IsHost != _wasHost)
+        {
+            _lastManager = mgr; _lastStage = stage; _wasHost = IsHost;
+            ResetStage();
+        }
+        // Outside a run (no player or no manager) there is nothing to share.
+        if (player == null || em == null) return;
+        try
+        {
+            if (IsHost) HostTick(player);
+            else ClientTick();
+        }
+        catch (Exception ex) { LogOnce.Error(IsHost ? "EnemySync host" : "EnemySync client", ex); }
+    }
+
     public static void LateTick()   // after every Update — overrides the game's own motion
     {
         if (!IsClient) return;
@@ -137,6 +169,70 @@ public static partial class EnemySync
             _nextState = Time.unscaledTime + StateInterval;
             // From each player's own position — everyone gets the enemies around themselves.
             foreach (var rp in CoopManager.Remotes) if (_readyPeers.Contains(rp.PeerId)) SendStatesTo(rp.PeerId, rp.CurrentPosition, rp.Body);
+        }
+    }
+
+    // Each known enemy goes after the nearest player's body: the local player's rigidbody or a
+    // remote player's kinematic Body. SendStatesTo tells each peer which enemies target them.
+    private static void Retarget(MyPlayer player)
+    {
+        var mine = player.playerMovement != null ? player.playerMovement.rb : null;
+        foreach (var e in _known.Values)
+        {
+            if (e == null || e.IsDeadOrDyingNextFrame()) continue;
+            var p = e.transform.position;
+            Rigidbody best = mine;
+            float bestDist = mine != null ? (mine.position - p).sqrMagnitude : float.MaxValue;
+            foreach (var rp in CoopManager.Remotes)
+            {
+                if (rp.Body == null) continue;
+                float d = (rp.CurrentPosition - p).sqrMagnitude;
+                if (d < bestDist) { bestDist = d; best = rp.Body; }
+            }
+            if (best != null && e.target != best) e.target = best;
+        }
+    }
+
+    /// <summary>
+    /// Layout: type, stage, count byte, then per enemy id u32, xyz, yaw byte (0..255 over 360°),
+    /// hp float, targets-you byte. OnStates reads exactly this order, so both must change together.
+    /// </summary>
+    private static void SendStatesTo(ulong peer, Vector3 position, Rigidbody body)
+    {
+        // Nearest first, so when MaxPerPeer cuts the list the far ones are the ones left out.
+        var near = new List<(float d, uint id, Enemy e)>();
+        foreach (var kv in _known)
+        {
+            var e = kv.Value;
+            if (e == null || e.IsDeadOrDyingNextFrame()) continue;
+            float d = (e.transform.position - position).sqrMagnitude;
+            if (d <= NearRange * NearRange) near.Add((d, kv.Key, e));
+        }
+        near.Sort((a, b) => a.d.CompareTo(b.d));
+        int total = Math.Min(near.Count, MaxPerPeer);
+        var stage = StageByte();
+        for (int start = 0; start < total; start += PerPacket)
+        {
+            int n = Math.Min(PerPacket, total - start);
+            // 3 header bytes + 22 bytes per enemy: 48 enemies fill 1059 bytes, under one 1400 packet.
+            _ms.Position = 0; _ms.SetLength(0);
+            _w.Write((byte)PacketType.EnemyStates);
+            _w.Write(stage);
+            _w.Write((byte)n);
+            for (int i = start; i < start + n; i++)
+            {
+                var (_, id, e) = near[i];
+                var p = e.transform.position;
+                _w.Write(id);
+                _w.Write(p.x); _w.Write(p.y); _w.Write(p.z);
+                // 360° maps to 255; the & wraps a slightly negative angle onto the top of the range.
+                _w.Write((byte)(Mathf.RoundToInt(e.transform.eulerAngles.y / 360f * 255f) & 0xFF));
+                _w.Write(e.hp);
+                _w.Write((byte)(body != null && e.target == body ? 1 : 0));
+            }
+            _w.Flush();
+            // Unreliable: a lost state is replaced by the next one.
+            _net!.SendTo(peer, _ms.ToArray(), false);
         }
     }
 

@@ -1,0 +1,364 @@
+// Stand-in for Unity's rendering, physics and camera components: Renderer/MeshRenderer/SkinnedMeshRenderer,
+// MeshFilter, Mesh, Material, Shader, Texture/Texture2D, Sprite, Rigidbody (moved by velocity each frame),
+// colliders, Physics.OverlapSphere, and Camera with a real perspective/orthographic projection.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode
+    {
+        Off,
+        On,
+        TwoSided,
+        ShadowsOnly,
+    }
+}
+
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+        private static readonly Dictionary<string, Shader> Builtin = new[]
+        {
+            "Standard", "Unlit/Color", "Unlit/Texture", "Unlit/Transparent", "Sprites/Default", "UI/Default",
+            "Legacy Shaders/Diffuse", "TextMeshPro/Distance Field",
+        }.ToDictionary(n => n, n => new Shader { m_Name = n });
+
+        /// <summary>The built-in shaders exist; any other name is not found.</summary>
+        public static Shader Find(string name) => name != null && Builtin.TryGetValue(name, out Shader s) ? s : null;
+    }
+
+    public class Material : Object
+    {
+        internal static readonly Material Default = new(Shader.Find("Standard")) { m_Name = "Default-Material" };
+
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+            m_Name = shader != null ? shader.name : "";
+        }
+
+        public Material(Material source)
+        {
+            shader = source.shader;
+            color = source.color;
+            mainTexture = source.mainTexture;
+            m_Name = source.m_Name;
+        }
+
+        public Shader shader { get; set; }
+        public Color color { get; set; } = Color.white;
+        public Texture mainTexture { get; set; }
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        public Texture2D(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+        }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
+            new() { texture = texture, rect = rect, pivot = pivot };
+    }
+
+    public sealed class Mesh : Object
+    {
+        private static readonly Dictionary<PrimitiveType, Mesh> Primitives = new();
+        private Vector3[] _vertices = Array.Empty<Vector3>();
+
+        public Vector3[] vertices
+        {
+            get => (Vector3[])_vertices.Clone();
+            set => _vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone();
+        }
+
+        public int[] triangles { get; set; } = Array.Empty<int>();
+        public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
+        public Bounds bounds { get; set; }
+        public int vertexCount => _vertices.Length;
+
+        public void RecalculateBounds()
+        {
+            var b = new Bounds(_vertices.Length > 0 ? _vertices[0] : Vector3.zero, Vector3.zero);
+            foreach (Vector3 v in _vertices)
+            {
+                b.Encapsulate(v);
+            }
+            bounds = b;
+        }
+
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[_vertices.Length];
+            int[] tris = triangles;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector3 face = Vector3.Cross(_vertices[tris[i + 1]] - _vertices[tris[i]], _vertices[tris[i + 2]] - _vertices[tris[i]]);
+                n[tris[i]] += face;
+                n[tris[i + 1]] += face;
+                n[tris[i + 2]] += face;
+            }
+            normals = n.Select(v => v.normalized).ToArray();
+        }
+
+        internal static Mesh Primitive(PrimitiveType type)
+        {
+            if (!Primitives.TryGetValue(type, out Mesh m))
+            {
+                Vector3 size = type switch
+                {
+                    PrimitiveType.Capsule or PrimitiveType.Cylinder => new Vector3(1f, 2f, 1f),
+                    PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
+                    PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
+                    _ => Vector3.one,
+                };
+                Primitives[type] = m = new Mesh { m_Name = type.ToString(), bounds = new Bounds(Vector3.zero, size) };
+            }
+            return m;
+        }
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+
+        public Mesh mesh
+        {
+            get => sharedMesh;
+            set => sharedMesh = value;
+        }
+    }
+
+    public class Renderer : Component
+    {
+        private Material _material;
+        [NonSerialized] private bool _ownMaterial;
+
+        public bool enabled { get; set; } = true;
+        public bool receiveShadows { get; set; } = true;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+
+        public Material sharedMaterial
+        {
+            get => _material;
+            set
+            {
+                _material = value;
+                _ownMaterial = false;
+            }
+        }
+
+        /// <summary>This renderer's own copy of its material, made on first use as in Unity.</summary>
+        public Material material
+        {
+            get
+            {
+                if (!_ownMaterial && _material != null)
+                {
+                    _material = new Material(_material);
+                    _ownMaterial = true;
+                }
+                return _material;
+            }
+            set => sharedMaterial = value;
+        }
+
+        protected virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.zero);
+
+        /// <summary>World-space box around the mesh bounds.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds local = LocalBounds;
+                Transform t = transform;
+                var b = new Bounds(t.TransformPoint(local.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                {
+                    Vector3 e = local.extents;
+                    b.Encapsulate(t.TransformPoint(local.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                }
+                return b;
+            }
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform rootBone { get; set; }
+        public Bounds localBounds { get; set; } = new(Vector3.zero, Vector3.one);
+
+        protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : localBounds;
+    }
+
+    public enum ForceMode
+    {
+        Force = 0,
+        Acceleration = 5,
+        Impulse = 1,
+        VelocityChange = 2,
+    }
+
+    /// <summary>Moved by the engine each frame by its velocity unless kinematic; no collisions.</summary>
+    public class Rigidbody : Component
+    {
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public float mass { get; set; } = 1f;
+        public float drag { get; set; }
+
+        public Vector3 position
+        {
+            get => transform.position;
+            set => transform.position = value;
+        }
+
+        public Quaternion rotation
+        {
+            get => transform.rotation;
+            set => transform.rotation = value;
+        }
+
+        public void MovePosition(Vector3 p) => transform.position = p;
+        public void MoveRotation(Quaternion r) => transform.rotation = r;
+
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic)
+            {
+                return;
+            }
+            velocity += mode switch
+            {
+                ForceMode.Force => force * Time.deltaTime / mass,
+                ForceMode.Acceleration => force * Time.deltaTime,
+                ForceMode.Impulse => force / mass,
+                _ => force,
+            };
+        }
+
+        internal void Integrate(float dt)
+        {
+            if (!isKinematic && velocity != Vector3.zero)
+            {
+                transform.position += velocity * dt;
+            }
+        }
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        internal virtual float Radius => 0.5f * Mathf.Max(transform.lossyScale.x, transform.lossyScale.z);
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override float Radius => radius * Mathf.Max(transform.lossyScale.x, transform.lossyScale.z);
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 1f;
+        internal override float Radius => radius * Mathf.Max(transform.lossyScale.x, transform.lossyScale.z);
+    }
+
+    public class MeshCollider : Collider
+    {
+    }
+
+    public static class Physics
+    {
+        /// <summary>Enabled colliders on active objects whose horizontal reach touches the sphere.</summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = ~0) =>
+            Object.FindObjectsOfType<Collider>()
+                .Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
+                    && Vector3.Distance(c.transform.position, position) <= radius + c.Radius)
+                .ToArray();
+    }
+
+    public class Camera : Behaviour
+    {
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float depth { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
+        public float aspect => (float)Screen.width / Screen.height;
+
+        /// <summary>The enabled camera tagged MainCamera on an active object.</summary>
+        public static Camera main =>
+            Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera"));
+
+        public static Camera[] allCameras => Object.FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
+
+        /// <summary>x and y from 0 to 1 across the view, z the distance in front of the camera.</summary>
+        public Vector3 WorldToViewportPoint(Vector3 world)
+        {
+            Vector3 p = Quaternion.Inverse(transform.rotation) * (world - transform.position);
+            float halfH = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * p.z;
+            if (halfH == 0f)
+            {
+                return new Vector3(0.5f, 0.5f, p.z);
+            }
+            return new Vector3(0.5f + p.x / (halfH * aspect) * 0.5f, 0.5f + p.y / halfH * 0.5f, p.z);
+        }
+
+        public Vector3 WorldToScreenPoint(Vector3 world)
+        {
+            Vector3 v = WorldToViewportPoint(world);
+            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+        }
+
+        public Vector3 ViewportToWorldPoint(Vector3 v)
+        {
+            float halfH = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * v.z;
+            var local = new Vector3((v.x - 0.5f) * 2f * halfH * aspect, (v.y - 0.5f) * 2f * halfH, v.z);
+            return transform.position + transform.rotation * local;
+        }
+
+        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z));
+    }
+}
