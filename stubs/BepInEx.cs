@@ -31,8 +31,7 @@ namespace BepInEx
     public static class Paths
     {
         public static string GameRootPath { get; set; } = Environment.CurrentDirectory;
-        public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
-        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        public static string ConfigPath => Path.Combine(GameRootPath, "BepInEx", "config");
     }
 }
 
@@ -52,8 +51,6 @@ namespace BepInEx.Unity.IL2CPP
         public ConfigFile Config { get; }
 
         public abstract void Load();
-
-        public virtual bool Unload() => false;
 
         /// <summary>Puts T on a new kept GameObject, as BepInEx's IL2CPP chainloader does.</summary>
         public T AddComponent<T>() where T : Il2CppObjectBase
@@ -100,7 +97,6 @@ namespace BepInEx.Logging
             }
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
@@ -121,51 +117,29 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; internal set; }
         public abstract object BoxedValue { get; set; }
 
-        public string GetSerializedValue() => Format(BoxedValue, SettingType);
+        public string GetSerializedValue() => Format(BoxedValue);
 
+        /// <summary>A value that doesn't parse is ignored, as BepInEx does.</summary>
         public void SetSerializedValue(string text)
         {
             try
             {
-                BoxedValue = Parse(text, SettingType);
+                BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, text, true)
+                    : Convert.ChangeType(text.Trim(), SettingType, CultureInfo.InvariantCulture);
             }
-            catch (Exception e)
+            catch (Exception e) when (e is FormatException or InvalidCastException or ArgumentException or OverflowException)
             {
-                Console.Out.WriteLine($"[Warning:BepInEx] Config value of setting \"{Section}.{Key}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {text}");
             }
         }
 
-        internal static string Format(object value, Type type)
-        {
-            if (value is bool b)
-            {
-                return b ? "true" : "false";
-            }
-            return value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? "";
-        }
-
-        internal static object Parse(string text, Type type)
-        {
-            text = text.Trim();
-            if (type.IsEnum)
-            {
-                return Enum.Parse(type, text, true);
-            }
-            if (type == typeof(bool))
-            {
-                return bool.Parse(text);
-            }
-            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-        }
+        internal static string Format(object value) => value is bool b ? (b ? "true" : "false")
+            : value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? "";
 
         internal void WriteDescription(StringBuilder sb)
         {
-            if (!string.IsNullOrEmpty(Description))
-            {
-                sb.AppendLine("## " + Description.Replace("\n", "\n## "));
-            }
+            if (!string.IsNullOrEmpty(Description)) sb.AppendLine("## " + Description.Replace("\n", "\n## "));
             sb.AppendLine("# Setting type: " + SettingType.Name);
-            sb.AppendLine("# Default value: " + Format(DefaultValue, SettingType));
+            sb.AppendLine("# Default value: " + Format(DefaultValue));
         }
     }
 
@@ -173,28 +147,18 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
             set
             {
-                if (EqualityComparer<T>.Default.Equals(_value, value))
-                {
-                    return;
-                }
+                if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 File?.OnChanged();
             }
         }
 
-        public override object BoxedValue
-        {
-            get => Value;
-            set => Value = (T)value;
-        }
+        public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
     public class ConfigFile
@@ -204,22 +168,14 @@ namespace BepInEx.Configuration
         // Values read from the file that no Bind has claimed yet, kept so saving doesn't lose them.
         private readonly List<(string Section, string Key, string Value)> _orphans = new();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
+        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
-            if (System.IO.File.Exists(ConfigFilePath))
-            {
-                Reload();
-            }
-            else if (saveOnInit)
-            {
-                Save();
-            }
+            if (System.IO.File.Exists(ConfigFilePath)) Reload();
+            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
@@ -228,10 +184,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
             var existing = _entries.FirstOrDefault(e => e.Section == section && e.Key == key);
-            if (existing != null)
-            {
-                return (ConfigEntry<T>)existing;
-            }
+            if (existing != null) return (ConfigEntry<T>)existing;
 
             var entry = new ConfigEntry<T>
             {
@@ -258,31 +211,19 @@ namespace BepInEx.Configuration
             foreach (string raw in System.IO.File.ReadAllLines(ConfigFilePath))
             {
                 string line = raw.Trim();
-                if (line.Length == 0 || line.StartsWith("#"))
-                {
-                    continue;
-                }
+                if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     section = line.Substring(1, line.Length - 2);
                     continue;
                 }
                 int eq = line.IndexOf('=');
-                if (eq < 0)
-                {
-                    continue;
-                }
+                if (eq < 0) continue;
                 string key = line.Substring(0, eq).Trim();
                 string value = line.Substring(eq + 1).Trim();
                 var entry = _entries.FirstOrDefault(e => e.Section == section && e.Key == key);
-                if (entry != null)
-                {
-                    entry.SetSerializedValue(value);
-                }
-                else
-                {
-                    _orphans.Add((section, key, value));
-                }
+                if (entry != null) entry.SetSerializedValue(value);
+                else _orphans.Add((section, key, value));
             }
         }
 
@@ -316,10 +257,7 @@ namespace BepInEx.Configuration
 
         internal void OnChanged()
         {
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
+            if (SaveOnConfigSet) Save();
         }
     }
 }

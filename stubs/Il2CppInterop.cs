@@ -13,9 +13,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         public IntPtr Pointer { get; }
 
-        public Il2CppObjectBase() : this(IntPtr.Zero)
-        {
-        }
+        public Il2CppObjectBase() : this(IntPtr.Zero) { }
 
         public Il2CppObjectBase(IntPtr pointer)
         {
@@ -50,11 +48,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public int Length => _items.Length;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] { get => _items[index]; set => _items[index] = value; }
 
         public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
 
@@ -68,13 +62,9 @@ namespace Il2CppSystem
 {
     public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
-        public Object()
-        {
-        }
+        public Object() { }
 
-        public Object(IntPtr pointer) : base(pointer)
-        {
-        }
+        public Object(IntPtr pointer) : base(pointer) { }
 
         public Type GetIl2CppType() => new Type(GetType());
     }

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using BonkCoop.Steam;
+using BonkCoop.UI;
 using Example;
 using Xunit;
 
@@ -44,6 +46,25 @@ public static class Game
     }
 
     public static string Screen() => Host.Run("screen");
+
+    /// <summary>Back on the main menu, out of any lobby, as the tests before may have left it.</summary>
+    public static void ToMenu()
+    {
+        Start();
+        if (SteamLobby.State != SteamLobby.LobbyState.None) SteamLobby.Leave();
+        if (MultiplayerScreen.IsOpen) MultiplayerScreen.Close();
+        Host.Wait(0.2f);
+    }
+
+    /// <summary>Hosts a lobby from the main menu; returns its id.</summary>
+    public static ulong HostLobby()
+    {
+        ToMenu();
+        Do("click Multiplayer");
+        Do("click Host game");
+        Assert.True(ScreenShows("Alice's Lobby"));
+        return SteamLobby.LobbyId;
+    }
 
     /// <summary>Runs frames until the condition holds; false after the timeout.</summary>
     public static bool Until(Func<bool> condition, float seconds = 10f)

@@ -69,7 +69,7 @@ namespace Assets.Scripts.Inventory__Items__Pickups.Weapons
 
         void Awake()
         {
-            if (weapons.Count == 0) weapons.Add(new WeaponBase(this, "Sword", 10f, 0.5f, 6f));
+            if (weapons.Count == 0) weapons.Add(new WeaponBase(this, "Sword", 12f, 0.4f, 8f));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

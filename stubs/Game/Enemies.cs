@@ -73,7 +73,7 @@ namespace Assets.Scripts.Actors.Enemies
     /// <summary>An enemy: walks to its target, hits it when near, and dies through the death paths.</summary>
     public class Enemy : MonoBehaviour
     {
-        const float AttackRange = 1.8f, AttackCooldown = 1.5f, DespawnRange = 60f, TeleportRange = 40f;
+        const float AttackRange = 1.8f, AttackCooldown = 2f, DespawnRange = 60f, TeleportRange = 40f;
 
         public uint id;
         public EnemyData enemyData;
@@ -221,10 +221,10 @@ namespace Assets.Scripts.Managers
         // hp, speed, damage, xp per kind; gold is half the xp.
         static readonly (EEnemy e, float hp, float speed, float dmg, int xp)[] EnemyTable =
         {
-            (EEnemy.Slime, 20f, 2.5f, 5f, 1), (EEnemy.Bat, 12f, 4f, 4f, 1), (EEnemy.Goblin, 28f, 3.5f, 6f, 2),
-            (EEnemy.Skeleton, 35f, 3f, 8f, 2), (EEnemy.Ghost, 25f, 3f, 7f, 2), (EEnemy.Golem, 200f, 2f, 15f, 20),
-            (EEnemy.Dragon, 250f, 2.5f, 18f, 25), (EEnemy.SkeletonKing, 250f, 2.5f, 15f, 25),
-            (EEnemy.Champion, 120f, 3.5f, 12f, 15), (EEnemy.Vampire, 80f, 3f, 10f, 10), (EEnemy.Lich, 400f, 2f, 20f, 50),
+            (EEnemy.Slime, 20f, 2.5f, 2f, 1), (EEnemy.Bat, 12f, 4f, 1f, 1), (EEnemy.Goblin, 28f, 3.5f, 3f, 2),
+            (EEnemy.Skeleton, 35f, 3f, 4f, 2), (EEnemy.Ghost, 25f, 3f, 3f, 2), (EEnemy.Golem, 200f, 2f, 10f, 20),
+            (EEnemy.Dragon, 250f, 2.5f, 12f, 25), (EEnemy.SkeletonKing, 250f, 2.5f, 10f, 25),
+            (EEnemy.Champion, 120f, 3.5f, 8f, 15), (EEnemy.Vampire, 80f, 3f, 6f, 10), (EEnemy.Lich, 400f, 2f, 14f, 50),
         };
         readonly Dictionary<EEnemy, EnemyData> _enemies = new();
 
@@ -251,8 +251,8 @@ namespace Assets.Scripts.Managers
         public readonly Dictionary<uint, Enemy> enemies = new();
         public bool enabledWaves = true;
         public int waveNumber;
-        public float waveInterval = 5f;
-        public int maxEnemies = 40;
+        public float waveInterval = 6f;
+        public int maxEnemies = 20;
         public int extraPerWave;   // raised by a cursed shrine
         float _nextWave;
         uint _nextId = 1;
@@ -276,7 +276,7 @@ namespace Assets.Scripts.Managers
             if (GameStandIn.LocalBody() == null || health == null || health.hp <= 0) return;
             _nextWave = Time.time + waveInterval;
             waveNumber++;
-            int n = Mathf.Min(2 + waveNumber + extraPerWave, maxEnemies - enemies.Count);
+            int n = Mathf.Min(1 + waveNumber / 2 + extraPerWave, maxEnemies - enemies.Count);
             int kinds = Mathf.Min(waveNumber, WaveKinds.Length);
             for (int i = 0; i < n; i++)
                 SpawnEnemy(DataManager.Instance.GetEnemyData(WaveKinds[Random.Range(0, kinds)]), waveNumber, false, EEnemyFlag.None, true);

@@ -116,7 +116,6 @@ public static partial class GameStandIn
     {
         MapController.EndRun();
         MyTime.Unpause();
-        StopWalking();
         var prefs = SaveManager.Instance.config.preferences;
 
         var camGo = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -175,7 +174,6 @@ public static partial class GameStandIn
 
     static void BuildRun()
     {
-        StopWalking();
         var stage = MapController.CurrentStage;
         var run = MapController.currentRun;
         var prefs = SaveManager.Instance.config.preferences;

@@ -16,17 +16,9 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
 
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) =>
-            m_Type1 = requiredComponent2;
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
     }
 
     public class Object : Il2CppSystem.Object
@@ -34,19 +26,11 @@ namespace UnityEngine
         internal string m_Name = "";
         internal bool m_Destroyed;
 
-        public Object()
-        {
-        }
+        public Object() { }
 
-        public Object(IntPtr pointer) : base(pointer)
-        {
-        }
+        public Object(IntPtr pointer) : base(pointer) { }
 
-        public virtual string name
-        {
-            get => m_Name;
-            set => m_Name = value;
-        }
+        public virtual string name { get => m_Name; set => m_Name = value; }
 
         public int GetInstanceID() => (int)(long)Pointer;
 
@@ -83,10 +67,7 @@ namespace UnityEngine
         /// <summary>Destroyed at the end of the frame (or t seconds of game time later).</summary>
         public static void Destroy(Object obj, float t = 0f)
         {
-            if (World.Alive(obj))
-            {
-                World.Pending.Add((obj, Time.time + t));
-            }
+            if (World.Alive(obj)) World.Pending.Add((obj, Time.time + t));
         }
 
         public static void DestroyImmediate(Object obj) => World.DestroyNow(obj);
@@ -94,18 +75,12 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null)
-            {
-                go.transform.root.gameObject.m_DontDestroy = true;
-            }
+            if (go != null) go.transform.root.gameObject.m_DontDestroy = true;
         }
 
         public static T FindObjectOfType<T>() where T : Object => World.Find<T>(false, false).FirstOrDefault();
 
         public static T[] FindObjectsOfType<T>() where T : Object => World.Find<T>(false, false).ToArray();
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-            World.Find<T>(includeInactive, false).ToArray();
     }
 
     public static class Resources
@@ -116,19 +91,13 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public ScriptableObject()
-        {
-        }
+        public ScriptableObject() { }
 
-        public ScriptableObject(IntPtr pointer) : base(pointer)
-        {
-        }
+        public ScriptableObject(IntPtr pointer) : base(pointer) { }
 
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var so = (ScriptableObject)World.Create(type);
+            var so = (T)World.Create(typeof(T));
             World.Assets.Add(so);
             World.Call(so, "Awake");
             World.Call(so, "OnEnable");
@@ -153,9 +122,7 @@ namespace UnityEngine
         internal bool m_DontDestroy;
         internal Scene m_Scene;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
+        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -164,14 +131,6 @@ namespace UnityEngine
             transform = new Transform();
             Attach(transform);
             World.Objects.Add(this);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components)
-            {
-                AddComponent(t);
-            }
         }
 
         public Transform transform { get; private set; }
@@ -190,20 +149,12 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string t) => tag == t;
-
         public void SetActive(bool value)
         {
-            if (m_ActiveSelf == value)
-            {
-                return;
-            }
+            if (m_ActiveSelf == value) return;
             bool was = activeInHierarchy;
             m_ActiveSelf = value;
-            if (was != activeInHierarchy)
-            {
-                World.ActiveChanged(this, !was);
-            }
+            if (was != activeInHierarchy) World.ActiveChanged(this, !was);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -216,28 +167,16 @@ namespace UnityEngine
             }
             if (type == typeof(Transform) || type == typeof(RectTransform))
             {
-                if (type == typeof(RectTransform))
-                {
-                    UseRectTransform();
-                }
+                if (type == typeof(RectTransform)) UseRectTransform();
                 return transform;
             }
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                {
-                    if (req != null && GetComponent(req) == null)
-                    {
-                        AddComponent(req);
-                    }
-                }
+                if (GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             }
             var c = (Component)World.Create(type);
             Attach(c);
-            if (activeInHierarchy && c is Behaviour b)
-            {
-                World.Wake(b);
-            }
+            if (activeInHierarchy && c is Behaviour b) World.Wake(b);
             return c;
         }
 
@@ -251,24 +190,15 @@ namespace UnityEngine
         internal void UseRectTransform()
         {
             Transform old = transform;
-            if (old is RectTransform)
-            {
-                return;
-            }
+            if (old is RectTransform) return;
             var rt = new RectTransform
             {
                 m_GameObject = this, m_LocalPosition = old.m_LocalPosition, m_LocalRotation = old.m_LocalRotation,
                 m_LocalScale = old.m_LocalScale, m_Parent = old.m_Parent,
             };
-            if (old.m_Parent != null)
-            {
-                old.m_Parent.m_Children[old.m_Parent.m_Children.IndexOf(old)] = rt;
-            }
+            if (old.m_Parent != null) old.m_Parent.m_Children[old.m_Parent.m_Children.IndexOf(old)] = rt;
             rt.m_Children.AddRange(old.m_Children);
-            foreach (Transform child in rt.m_Children)
-            {
-                child.m_Parent = rt;
-            }
+            foreach (Transform child in rt.m_Children) child.m_Parent = rt;
             m_Components[0] = rt;
             transform = rt;
             old.m_Destroyed = true;
@@ -278,10 +208,7 @@ namespace UnityEngine
         {
             foreach (Component c in m_Components)
             {
-                if (c is T t)
-                {
-                    return t;
-                }
+                if (c is T t) return t;
             }
             return default;
         }
@@ -301,33 +228,15 @@ namespace UnityEngine
                 if (includeInactive || t.gameObject.activeInHierarchy)
                 {
                     T found = t.gameObject.GetComponent<T>();
-                    if (found != null)
-                    {
-                        return found;
-                    }
+                    if (found != null) return found;
                 }
             }
             return default;
         }
 
-        /// <summary>An active object by name, or by a path from a root ("Root/Child").</summary>
-        public static GameObject Find(string name)
-        {
-            string[] parts = name.TrimStart('/').Split('/', 2);
-            foreach (GameObject go in World.Objects)
-            {
-                if (go.m_Destroyed || !go.activeInHierarchy || go.m_Name != parts[0] || (parts.Length > 1 && go.transform.m_Parent != null))
-                {
-                    continue;
-                }
-                Transform found = parts.Length > 1 ? go.transform.Find(parts[1]) : go.transform;
-                if (found != null && found.gameObject.activeInHierarchy)
-                {
-                    return found.gameObject;
-                }
-            }
-            return null;
-        }
+        /// <summary>The first active object with that name.</summary>
+        public static GameObject Find(string name) =>
+            World.Objects.FirstOrDefault(go => World.Alive(go) && go.m_Name == name && go.activeInHierarchy);
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -339,7 +248,7 @@ namespace UnityEngine
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
                 case PrimitiveType.Capsule:
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>().height = 2f; break;
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
                 default: go.AddComponent<MeshCollider>(); break;
             }
             return go;
@@ -350,13 +259,9 @@ namespace UnityEngine
     {
         internal GameObject m_GameObject;
 
-        public Component()
-        {
-        }
+        public Component() { }
 
-        public Component(IntPtr pointer) : base(pointer)
-        {
-        }
+        public Component(IntPtr pointer) : base(pointer) { }
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
@@ -371,13 +276,6 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get => m_GameObject.tag;
-            set => m_GameObject.tag = value;
-        }
-
-        public bool CompareTag(string t) => m_GameObject.tag == t;
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
@@ -391,23 +289,16 @@ namespace UnityEngine
         internal bool m_Enabled = true;
         internal bool m_Awoken;
 
-        public Behaviour()
-        {
-        }
+        public Behaviour() { }
 
-        public Behaviour(IntPtr pointer) : base(pointer)
-        {
-        }
+        public Behaviour(IntPtr pointer) : base(pointer) { }
 
         public bool enabled
         {
             get => m_Enabled;
             set
             {
-                if (m_Enabled == value)
-                {
-                    return;
-                }
+                if (m_Enabled == value) return;
                 m_Enabled = value;
                 if (m_Awoken && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy)
                 {
@@ -423,20 +314,13 @@ namespace UnityEngine
     {
         internal bool m_Started;
 
-        public MonoBehaviour()
-        {
-        }
+        public MonoBehaviour() { }
 
-        public MonoBehaviour(IntPtr pointer) : base(pointer)
-        {
-        }
+        public MonoBehaviour(IntPtr pointer) : base(pointer) { }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            if (routine == null)
-            {
-                return null;
-            }
+            if (routine == null) return null;
             if (m_GameObject == null || !m_GameObject.activeInHierarchy)
             {
                 Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
@@ -451,35 +335,18 @@ namespace UnityEngine
 
         public void StopCoroutine(Coroutine routine)
         {
-            if (routine != null)
-            {
-                routine.Done = true;
-            }
+            if (routine != null) routine.Done = true;
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in World.Coroutines)
-            {
-                if (c.Owner == (object)this && c.Stack.Contains(routine))
-                {
-                    c.Done = true;
-                }
-            }
-        }
-
-        public void StopAllCoroutines() => World.StopCoroutines(this);
     }
 
-    public class YieldInstruction
-    {
-    }
+    public class YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour Owner;
         internal readonly Stack<IEnumerator> Stack = new();
-        internal bool Done, EndOfFrame;
+        internal bool Done, EndOfFrame, Realtime;
         internal float ResumeAt = float.NegativeInfinity;
         internal Coroutine WaitFor;
         internal int SteppedFrame = -1;
@@ -492,63 +359,13 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => Seconds = seconds;
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+
+    public sealed class WaitForSecondsRealtime : YieldInstruction
     {
-    }
+        internal readonly float Seconds;
 
-    /// <summary>Runs as a nested enumerator: the coroutine waits while keepWaiting is true.</summary>
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset()
-        {
-        }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private float _until = -1f;
-
-        public WaitForSecondsRealtime(float time) => waitTime = time;
-
-        public float waitTime { get; set; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (_until < 0f)
-                {
-                    _until = Time.realtimeSinceStartup + waitTime;
-                }
-                if (Time.realtimeSinceStartup < _until)
-                {
-                    return true;
-                }
-                _until = -1f;
-                return false;
-            }
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-
-        public WaitUntil(Func<bool> predicate) => _predicate = predicate;
-
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-
-        public WaitWhile(Func<bool> predicate) => _predicate = predicate;
-
-        public override bool keepWaiting => _predicate();
+        public WaitForSecondsRealtime(float time) => Seconds = time;
     }
 
     public class Transform : Component, IEnumerable
@@ -559,36 +376,18 @@ namespace UnityEngine
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new();
 
-        internal Transform()
-        {
-        }
+        internal Transform() { }
 
-        public Transform parent
-        {
-            get => m_Parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent { get => m_Parent; set => SetParent(value, true); }
 
         public Transform root => m_Parent == null ? this : m_Parent.root;
         public int childCount => m_Children.Count;
 
-        public Vector3 localPosition
-        {
-            get => m_LocalPosition;
-            set => m_LocalPosition = value;
-        }
+        public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
 
-        public Quaternion localRotation
-        {
-            get => m_LocalRotation;
-            set => m_LocalRotation = Quaternion.Normalize(value);
-        }
+        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = Quaternion.Normalize(value); }
 
-        public Vector3 localScale
-        {
-            get => m_LocalScale;
-            set => m_LocalScale = value;
-        }
+        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
 
         public Vector3 position
         {
@@ -602,11 +401,7 @@ namespace UnityEngine
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
         public Vector3 localEulerAngles
         {
@@ -616,11 +411,7 @@ namespace UnityEngine
 
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -633,18 +424,12 @@ namespace UnityEngine
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
-            if (m_Parent != null)
-            {
-                p = m_Parent.InverseTransformPoint(p);
-            }
+            if (m_Parent != null) p = m_Parent.InverseTransformPoint(p);
             return Divide(Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition), m_LocalScale);
         }
 
         private static Vector3 Divide(Vector3 v, Vector3 s) =>
             new(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
-
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r)
         {
@@ -652,20 +437,11 @@ namespace UnityEngine
             rotation = r;
         }
 
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Rotate(Vector3 eulers) => localRotation = m_LocalRotation * Quaternion.Euler(eulers);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (ReferenceEquals(p, m_Parent))
-            {
-                return;
-            }
+            if (ReferenceEquals(p, m_Parent)) return;
             if (p != null && p.IsChildOf(this))
             {
                 Debug.LogError($"Can't parent '{name}' under its own child '{p.name}'");
@@ -684,10 +460,7 @@ namespace UnityEngine
                 rotation = wr;
                 m_LocalScale = p == null ? ws : Divide(ws, p.lossyScale);
             }
-            if (was != go.activeInHierarchy)
-            {
-                World.ActiveChanged(go, !was);
-            }
+            if (was != go.activeInHierarchy) World.ActiveChanged(go, !was);
         }
 
         public Transform GetChild(int index) => m_Children[index];
@@ -696,10 +469,7 @@ namespace UnityEngine
         {
             for (Transform t = this; t != null; t = t.m_Parent)
             {
-                if (ReferenceEquals(t, p))
-                {
-                    return true;
-                }
+                if (ReferenceEquals(t, p)) return true;
             }
             return false;
         }
@@ -711,10 +481,7 @@ namespace UnityEngine
             foreach (string part in n.Split('/'))
             {
                 t = t.m_Children.FirstOrDefault(c => c.gameObject.m_Name == part);
-                if (t == null)
-                {
-                    return null;
-                }
+                if (t == null) return null;
             }
             return t;
         }
@@ -723,17 +490,13 @@ namespace UnityEngine
 
         public void SetSiblingIndex(int index)
         {
-            if (m_Parent == null)
-            {
-                return;
-            }
+            if (m_Parent == null) return;
             List<Transform> list = m_Parent.m_Children;
             list.Remove(this);
             list.Insert(Math.Clamp(index, 0, list.Count), this);
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public IEnumerator GetEnumerator() => m_Children.ToList().GetEnumerator();
     }
@@ -741,9 +504,7 @@ namespace UnityEngine
     /// <summary>Plain stored layout values; rect follows the anchors inside the parent's rect.</summary>
     public sealed class RectTransform : Transform
     {
-        internal RectTransform()
-        {
-        }
+        internal RectTransform() { }
 
         public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
@@ -832,10 +593,7 @@ namespace UnityEngine
         internal static object Call(Object target, string message)
         {
             MethodInfo m = Method(target.GetType(), message);
-            if (m == null)
-            {
-                return null;
-            }
+            if (m == null) return null;
             try
             {
                 return m.Invoke(target, null);
@@ -857,10 +615,7 @@ namespace UnityEngine
                 b.m_Awoken = true;
                 Call(b, "Awake");
             }
-            if (b.m_Enabled && Alive(b))
-            {
-                Call(b, "OnEnable");
-            }
+            if (b.m_Enabled && Alive(b)) Call(b, "OnEnable");
         }
 
         /// <summary>go's activeInHierarchy flipped: wake or disable it and the children that follow it.</summary>
@@ -868,54 +623,30 @@ namespace UnityEngine
         {
             foreach (Component c in go.m_Components.ToList())
             {
-                if (c is not Behaviour b || !Alive(b))
-                {
-                    continue;
-                }
-                if (nowActive)
-                {
-                    Wake(b);
-                }
-                else if (b.m_Enabled && b.m_Awoken)
-                {
-                    Call(b, "OnDisable");
-                }
+                if (c is not Behaviour b || !Alive(b)) continue;
+                if (nowActive) Wake(b);
+                else if (b.m_Enabled && b.m_Awoken) Call(b, "OnDisable");
             }
             if (!nowActive)
             {
                 foreach (Coroutine co in Coroutines)
                 {
-                    if (co.Owner != null && ReferenceEquals(co.Owner.m_GameObject, go))
-                    {
-                        co.Done = true;
-                    }
+                    if (co.Owner != null && ReferenceEquals(co.Owner.m_GameObject, go)) co.Done = true;
                 }
             }
             foreach (Transform child in go.transform.m_Children.ToList())
             {
-                if (child.gameObject.m_ActiveSelf)
-                {
-                    ActiveChanged(child.gameObject, nowActive);
-                }
+                if (child.gameObject.m_ActiveSelf) ActiveChanged(child.gameObject, nowActive);
             }
         }
 
         internal static IEnumerable<T> InChildren<T>(GameObject go, bool includeInactive)
         {
-            if (!includeInactive && !go.activeInHierarchy)
-            {
-                yield break;
-            }
-            foreach (T c in go.m_Components.OfType<T>().ToList())
-            {
-                yield return c;
-            }
+            if (!includeInactive && !go.activeInHierarchy) yield break;
+            foreach (T c in go.m_Components.OfType<T>().ToList()) yield return c;
             foreach (Transform child in go.transform.m_Children.ToList())
             {
-                foreach (T c in InChildren<T>(child.gameObject, includeInactive))
-                {
-                    yield return c;
-                }
+                foreach (T c in InChildren<T>(child.gameObject, includeInactive)) yield return c;
             }
         }
 
@@ -923,36 +654,13 @@ namespace UnityEngine
         {
             foreach (GameObject go in Objects.ToList())
             {
-                if (!Alive(go) || (!includeInactive && !go.activeInHierarchy))
-                {
-                    continue;
-                }
-                if (go is T g)
-                {
-                    yield return g;
-                }
-                foreach (T c in go.m_Components.OfType<T>().ToList())
-                {
-                    yield return c;
-                }
+                if (!Alive(go) || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (go is T g) yield return g;
+                foreach (T c in go.m_Components.OfType<T>().ToList()) yield return c;
             }
             if (includeAssets)
             {
-                foreach (T a in Assets.OfType<T>().ToList())
-                {
-                    yield return a;
-                }
-            }
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine c in Coroutines)
-            {
-                if (ReferenceEquals(c.Owner, owner))
-                {
-                    c.Done = true;
-                }
+                foreach (T a in Assets.OfType<T>().ToList()) yield return a;
             }
         }
 
@@ -985,7 +693,10 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case WaitForSeconds w:
-                        c.ResumeAt = Time.time + w.Seconds;
+                        (c.ResumeAt, c.Realtime) = (Time.time + w.Seconds, false);
+                        return;
+                    case WaitForSecondsRealtime w:
+                        (c.ResumeAt, c.Realtime) = (Time.realtimeSinceStartup + w.Seconds, true);
                         return;
                     case WaitForEndOfFrame:
                         c.EndOfFrame = true;
@@ -1006,15 +717,12 @@ namespace UnityEngine
         {
             foreach (Coroutine c in Coroutines.ToList())
             {
-                if (!c.Done && (!Alive(c.Owner) || !c.Owner.m_GameObject.activeInHierarchy))
-                {
-                    c.Done = true;
-                }
+                if (!c.Done && (!Alive(c.Owner) || !c.Owner.m_GameObject.activeInHierarchy)) c.Done = true;
                 if (c.Done || c.EndOfFrame != endOfFrame || (!endOfFrame && c.SteppedFrame == Time.frameCount))
                 {
                     continue;
                 }
-                if (c.WaitFor != null && !c.WaitFor.Done || Time.time < c.ResumeAt)
+                if (c.WaitFor != null && !c.WaitFor.Done || (c.Realtime ? Time.realtimeSinceStartup : Time.time) < c.ResumeAt)
                 {
                     continue;
                 }
@@ -1030,18 +738,12 @@ namespace UnityEngine
         {
             List<(Object Obj, float At)> due = Pending.Where(p => p.At <= Time.time).ToList();
             Pending.RemoveAll(p => p.At <= Time.time || !Alive(p.Obj));
-            foreach ((Object obj, float _) in due)
-            {
-                DestroyNow(obj);
-            }
+            foreach ((Object obj, float _) in due) DestroyNow(obj);
         }
 
         internal static void DestroyNow(Object obj)
         {
-            if (!Alive(obj))
-            {
-                return;
-            }
+            if (!Alive(obj)) return;
             switch (obj)
             {
                 case GameObject go:
@@ -1067,10 +769,7 @@ namespace UnityEngine
 
         private static void DestroyTree(GameObject go, bool active)
         {
-            foreach (Component c in go.m_Components.ToList())
-            {
-                DestroyComponent(c, active);
-            }
+            foreach (Component c in go.m_Components.ToList()) DestroyComponent(c, active);
             go.m_Destroyed = true;
             foreach (Transform child in go.transform.m_Children.ToList())
             {
@@ -1080,99 +779,55 @@ namespace UnityEngine
 
         private static void DestroyComponent(Component c, bool active)
         {
-            if (c.m_Destroyed)
-            {
-                return;
-            }
+            if (c.m_Destroyed) return;
             if (c is Behaviour b)
             {
-                if (active && b.m_Enabled && b.m_Awoken)
-                {
-                    Call(b, "OnDisable");
-                }
-                if (b.m_Awoken)
-                {
-                    Call(b, "OnDestroy");
-                }
+                if (active && b.m_Enabled && b.m_Awoken) Call(b, "OnDisable");
+                if (b.m_Awoken) Call(b, "OnDestroy");
             }
             c.m_Destroyed = true;
-            if (c is MonoBehaviour mb)
-            {
-                StopCoroutines(mb);
-            }
         }
 
         // ---------------------------------------------------------------- Instantiate
 
         internal static T Clone<T>(T original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot) where T : Object
         {
-            if (!Alive(original))
-            {
-                throw new ArgumentException("The Object you want to instantiate is null.");
-            }
+            if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.m_GameObject;
             if (srcGo == null)
             {
-                var copy = (Object)Create(original.GetType());
-                CopyFields(original, copy, null);
-                copy.m_Name = original.m_Name + "(Clone)";
-                if (copy is ScriptableObject)
-                {
-                    Assets.Add(copy);
-                }
-                return (T)copy;
+                throw new NotSupportedException("This stand-in clones GameObjects and components only.");
             }
 
             var map = new Dictionary<Object, Object>();
             GameObject root = Build(srcGo, map);
             foreach (KeyValuePair<Object, Object> kv in map)
             {
-                if (kv.Key is Component src)
-                {
-                    CopyFields(src, kv.Value, map);
-                }
+                if (kv.Key is Component src) CopyFields(src, kv.Value, map);
             }
 
-            bool activeSelf = root.m_ActiveSelf;
-            root.m_ActiveSelf = false;
             Transform rt = root.transform, srcT = srcGo.transform;
             if (parent != null)
             {
                 rt.m_Parent = parent;
                 parent.m_Children.Add(rt);
             }
-            if (pos.HasValue)
-            {
-                rt.SetPositionAndRotation(pos.Value, rot.Value);
-            }
-            else if (parent == null || worldStays)
-            {
-                rt.SetPositionAndRotation(srcT.position, srcT.rotation);
-            }
+            if (pos.HasValue) rt.SetPositionAndRotation(pos.Value, rot.Value);
+            else if (parent == null || worldStays) rt.SetPositionAndRotation(srcT.position, srcT.rotation);
             root.m_Name = srcGo.m_Name + "(Clone)";
-            root.m_ActiveSelf = activeSelf;
-            if (root.activeInHierarchy)
-            {
-                ActiveChanged(root, true);
-            }
+            if (root.activeInHierarchy) ActiveChanged(root, true);
             return original is GameObject ? (T)(Object)root : (T)map[original];
         }
 
         private static GameObject Build(GameObject src, Dictionary<Object, Object> map)
         {
             var dst = new GameObject(src.m_Name) { m_ActiveSelf = src.m_ActiveSelf, layer = src.layer, tag = src.tag };
-            if (src.transform is RectTransform)
-            {
-                dst.UseRectTransform();
-            }
+            if (src.transform is RectTransform) dst.UseRectTransform();
             map[src] = dst;
             map[src.transform] = dst.transform;
             foreach (Component c in src.m_Components)
             {
-                if (c is Transform || c.m_Destroyed)
-                {
-                    continue;
-                }
+                if (c is Transform || c.m_Destroyed) continue;
                 var nc = (Component)Create(c.GetType());
                 dst.Attach(nc);
                 map[c] = nc;
@@ -1197,19 +852,13 @@ namespace UnityEngine
                 dt.m_LocalRotation = st.m_LocalRotation;
                 dt.m_LocalScale = st.m_LocalScale;
             }
-            if (src is Behaviour sb)
-            {
-                ((Behaviour)dst).m_Enabled = sb.m_Enabled;
-            }
+            if (src is Behaviour sb) ((Behaviour)dst).m_Enabled = sb.m_Enabled;
             for (Type t = src.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component)
-                 && t != typeof(Transform) && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType)
+                 && t != typeof(Transform) && t != typeof(Object); t = t.BaseType)
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!f.IsNotSerialized)
-                    {
-                        f.SetValue(dst, Remap(f.GetValue(src), map));
-                    }
+                    if (!f.IsNotSerialized) f.SetValue(dst, Remap(f.GetValue(src), map));
                 }
             }
         }
@@ -1219,25 +868,19 @@ namespace UnityEngine
             switch (value)
             {
                 case Object o:
-                    return map != null && map.TryGetValue(o, out Object mapped) ? mapped : o;
+                    return map.TryGetValue(o, out Object mapped) ? mapped : o;
                 case UnityEngine.Events.UnityEventBase e:
                     return e.CloneForInstantiate();
                 case Array a:
                     var arr = (Array)a.Clone();
                     if (!a.GetType().GetElementType().IsValueType)
                     {
-                        for (int i = 0; i < arr.Length; i++)
-                        {
-                            arr.SetValue(Remap(arr.GetValue(i), map), i);
-                        }
+                        for (int i = 0; i < arr.Length; i++) arr.SetValue(Remap(arr.GetValue(i), map), i);
                     }
                     return arr;
                 case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
                     var copy = (IList)Activator.CreateInstance(value.GetType());
-                    foreach (object item in list)
-                    {
-                        copy.Add(Remap(item, map));
-                    }
+                    foreach (object item in list) copy.Add(Remap(item, map));
                     return copy;
                 default:
                     return value;
@@ -1260,8 +903,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public string name => m_Name;
-        public int handle => m_Handle;
-        public bool isLoaded => m_Handle != 0;
         public bool IsValid() => m_Handle != 0;
     }
 
@@ -1286,10 +927,7 @@ namespace UnityEngine.SceneManagement
             }
             foreach (GameObject go in World.Objects.ToList())
             {
-                if (World.Alive(go) && go.transform.m_Parent == null && !go.m_DontDestroy)
-                {
-                    World.DestroyNow(go);
-                }
+                if (World.Alive(go) && go.transform.m_Parent == null && !go.m_DontDestroy) World.DestroyNow(go);
             }
             _active = new Scene(_active.m_Handle + 1, sceneName);
             build();

@@ -17,7 +17,6 @@ public static class Time
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
     public static float realtimeSinceStartup { get; private set; }
-    public static float fixedDeltaTime { get; set; } = 0.02f;
     public static int frameCount { get; private set; }
     public static float timeScale { get; set; } = 1f;
 
@@ -57,14 +56,10 @@ public static class Input
     private static readonly Dictionary<string, float> Axes = new();
 
     public static Vector3 mousePosition { get; set; }
-    public static bool anyKeyDown => Down.Count > 0;
-    public static bool anyKey => Down.Count > 0;
 
     public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
     public static bool GetKey(KeyCode key) => Down.Contains(key);
     public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-    public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
-    public static bool GetMouseButton(int button) => Down.Contains(KeyCode.Mouse0 + button);
     public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out float v) ? v : 0f;
     public static float GetAxisRaw(string axisName) => Math.Sign(GetAxis(axisName));
 
@@ -95,11 +90,7 @@ public static class Random
 
     static Random() => InitState(Environment.TickCount);
 
-    public static State state
-    {
-        get => _s;
-        set => _s = value;
-    }
+    public static State state { get => _s; set => _s = value; }
 
     public static void InitState(int seed)
     {
@@ -129,52 +120,19 @@ public static class Random
     public static int Range(int minInclusive, int maxExclusive)
     {
         long span = (long)maxExclusive - minInclusive;
-        if (span == 0)
-        {
-            return minInclusive;
-        }
+        if (span == 0) return minInclusive;
         long step = (long)(Next() % (ulong)Math.Abs(span));
         return (int)(span > 0 ? minInclusive + step : minInclusive - step);
     }
-
-    public static Vector2 insideUnitCircle
-    {
-        get
-        {
-            float angle = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(value);
-            return new Vector2(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r);
-        }
-    }
-
-    public static Vector3 onUnitSphere
-    {
-        get
-        {
-            float z = Range(-1f, 1f), angle = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(1f - z * z);
-            return new Vector3(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r, z);
-        }
-    }
-
-    public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-
-    public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
 }
 
 public static class Application
 {
     public static bool runInBackground { get; set; }
     public static bool isFocused => true;
-    public static bool isPlaying => true;
     public static string version => "1.0";
-    public static int targetFrameRate { get; set; } = -1;
 
-    public static void Quit()
-    {
-    }
-
-    public static void Quit(int exitCode)
-    {
-    }
+    public static void Quit() { }
 }
 
 public static class Screen
@@ -222,43 +180,28 @@ public static class StandInEngine
             if (!b.m_Started && b.isActiveAndEnabled)
             {
                 b.m_Started = true;
-                if (World.Call(b, "Start") is IEnumerator routine)
-                {
-                    b.StartCoroutine(routine);
-                }
+                if (World.Call(b, "Start") is IEnumerator routine) b.StartCoroutine(routine);
             }
         }
         foreach (MonoBehaviour b in list)
         {
-            if (b.m_Started && b.isActiveAndEnabled)
-            {
-                World.Call(b, "Update");
-            }
+            if (b.m_Started && b.isActiveAndEnabled) World.Call(b, "Update");
         }
 
         World.RunCoroutines(false);
 
-        foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>())
-        {
-            rb.Integrate(Time.deltaTime);
-        }
+        foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>()) rb.Integrate(Time.deltaTime);
 
         list = Behaviours();
         foreach (MonoBehaviour b in list)
         {
-            if (b.m_Started && b.isActiveAndEnabled)
-            {
-                World.Call(b, "LateUpdate");
-            }
+            if (b.m_Started && b.isActiveAndEnabled) World.Call(b, "LateUpdate");
         }
 
         GUI.Drawn.Clear();
         foreach (MonoBehaviour b in Behaviours())
         {
-            if (b.isActiveAndEnabled && World.Has(b, "OnGUI"))
-            {
-                World.Call(b, "OnGUI");
-            }
+            if (b.isActiveAndEnabled && World.Has(b, "OnGUI")) World.Call(b, "OnGUI");
         }
         GUI.Armed = null;
 
@@ -290,17 +233,11 @@ public static class StandInEngine
         sb.AppendLine("-- World --");
         foreach (GameObject root in World.Objects.Where(g => World.Alive(g) && g.transform.m_Parent == null).ToList())
         {
-            if (!Shown(root))
-            {
-                continue;
-            }
+            if (!Shown(root)) continue;
             Line(sb, root, 0);
             foreach (Transform child in root.transform.m_Children)
             {
-                if (Shown(child.gameObject))
-                {
-                    Line(sb, child.gameObject, 1);
-                }
+                if (Shown(child.gameObject)) Line(sb, child.gameObject, 1);
             }
         }
         return sb.ToString();
@@ -320,10 +257,7 @@ public static class StandInEngine
     /// <summary>Clicks a uGUI button with that label, or the IMGUI button with that text on the next OnGUI.</summary>
     public static bool Click(string label)
     {
-        if (UI.StandInUi.Click(label))
-        {
-            return true;
-        }
+        if (UI.StandInUi.Click(label)) return true;
         GUI.Armed = label;
         return GUI.Drawn.Any(d => d.Kind == "gui button" && d.Text == label);
     }

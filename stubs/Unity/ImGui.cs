@@ -34,9 +34,7 @@ public class GUIStyleState
 
 public class GUIStyle
 {
-    public GUIStyle()
-    {
-    }
+    public GUIStyle() { }
 
     public GUIStyle(GUIStyle other)
     {
@@ -60,9 +58,7 @@ public class GUIStyle
 
 public class GUIContent
 {
-    public GUIContent()
-    {
-    }
+    public GUIContent() { }
 
     public GUIContent(string text) => this.text = text;
 

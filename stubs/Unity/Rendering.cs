@@ -1,6 +1,6 @@
 // Stand-in for Unity's rendering, physics and camera components: Renderer/MeshRenderer/SkinnedMeshRenderer,
 // MeshFilter, Mesh, Material, Shader, Texture/Texture2D, Sprite, Rigidbody (moved by velocity each frame),
-// colliders, Physics.OverlapSphere, and Camera with a real perspective/orthographic projection.
+// colliders, and Camera with a real perspective projection.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,13 +44,11 @@ namespace UnityEngine
         {
             shader = source.shader;
             color = source.color;
-            mainTexture = source.mainTexture;
             m_Name = source.m_Name;
         }
 
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
     }
 
     public class Texture : Object
@@ -68,15 +66,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Sprite : Object
-    {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new() { texture = texture, rect = rect, pivot = pivot };
-    }
+    public sealed class Sprite : Object { }
 
     public sealed class Mesh : Object
     {
@@ -92,15 +82,11 @@ namespace UnityEngine
         public int[] triangles { get; set; } = Array.Empty<int>();
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
         public Bounds bounds { get; set; }
-        public int vertexCount => _vertices.Length;
 
         public void RecalculateBounds()
         {
             var b = new Bounds(_vertices.Length > 0 ? _vertices[0] : Vector3.zero, Vector3.zero);
-            foreach (Vector3 v in _vertices)
-            {
-                b.Encapsulate(v);
-            }
+            foreach (Vector3 v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
 
@@ -139,11 +125,7 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
 
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -154,7 +136,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool receiveShadows { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -201,17 +182,13 @@ namespace UnityEngine
         }
     }
 
-    public class MeshRenderer : Renderer
-    {
-    }
+    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
-        public Bounds localBounds { get; set; } = new(Vector3.zero, Vector3.one);
 
-        protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : localBounds;
+        protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.one);
     }
 
     public enum ForceMode
@@ -226,33 +203,19 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
 
-        public Vector3 position
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
 
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
-            if (isKinematic)
-            {
-                return;
-            }
+            if (isKinematic) return;
             velocity += mode switch
             {
                 ForceMode.Force => force * Time.deltaTime / mass,
@@ -264,101 +227,42 @@ namespace UnityEngine
 
         internal void Integrate(float dt)
         {
-            if (!isKinematic && velocity != Vector3.zero)
-            {
-                transform.position += velocity * dt;
-            }
+            if (!isKinematic && velocity != Vector3.zero) transform.position += velocity * dt;
         }
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-        internal virtual float Radius => 0.5f * Mathf.Max(transform.lossyScale.x, transform.lossyScale.z);
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
     }
 
-    public class BoxCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-    }
+    public class BoxCollider : Collider { }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override float Radius => radius * Mathf.Max(transform.lossyScale.x, transform.lossyScale.z);
-    }
+    public class SphereCollider : Collider { }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 1f;
-        internal override float Radius => radius * Mathf.Max(transform.lossyScale.x, transform.lossyScale.z);
-    }
+    public class CapsuleCollider : Collider { }
 
-    public class MeshCollider : Collider
-    {
-    }
-
-    public static class Physics
-    {
-        /// <summary>Enabled colliders on active objects whose horizontal reach touches the sphere.</summary>
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = ~0) =>
-            Object.FindObjectsOfType<Collider>()
-                .Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
-                    && Vector3.Distance(c.transform.position, position) <= radius + c.Radius)
-                .ToArray();
-    }
+    public class MeshCollider : Collider { }
 
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public float aspect => (float)Screen.width / Screen.height;
 
         /// <summary>The enabled camera tagged MainCamera on an active object.</summary>
         public static Camera main =>
-            Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera"));
+            Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.tag == "MainCamera");
 
-        public static Camera[] allCameras => Object.FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
-
-        /// <summary>x and y from 0 to 1 across the view, z the distance in front of the camera.</summary>
-        public Vector3 WorldToViewportPoint(Vector3 world)
+        /// <summary>Pixels from the bottom left, z the distance in front of the camera.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 world)
         {
             Vector3 p = Quaternion.Inverse(transform.rotation) * (world - transform.position);
             float halfH = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * p.z;
-            if (halfH == 0f)
-            {
-                return new Vector3(0.5f, 0.5f, p.z);
-            }
-            return new Vector3(0.5f + p.x / (halfH * aspect) * 0.5f, 0.5f + p.y / halfH * 0.5f, p.z);
+            return halfH == 0f
+                ? new Vector3(Screen.width / 2f, Screen.height / 2f, p.z)
+                : new Vector3((0.5f + p.x / (halfH * aspect) * 0.5f) * Screen.width, (0.5f + p.y / halfH * 0.5f) * Screen.height, p.z);
         }
-
-        public Vector3 WorldToScreenPoint(Vector3 world)
-        {
-            Vector3 v = WorldToViewportPoint(world);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 v)
-        {
-            float halfH = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * v.z;
-            var local = new Vector3((v.x - 0.5f) * 2f * halfH * aspect, (v.y - 0.5f) * 2f * halfH, v.z);
-            return transform.position + transform.rotation * local;
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z));
     }
 }
