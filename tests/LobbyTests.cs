@@ -1,5 +1,6 @@
 using System;
 using BonkCoop.Steam;
+using BonkCoop.UI;
 using Steamworks;
 using UnityEngine;
 using Xunit;
@@ -155,6 +156,34 @@ public class LobbyTests
         Assert.True(Game.Until(() => SteamLobby.Members.Count == 1));
         Assert.True(Game.ScreenShows("Empty slot"));
         Assert.DoesNotContain("Bob", Game.Screen());
+        Game.ToMenu();
+    }
+
+    // Job 6: each member's pick stands on the main menu, dressed in their pick, with a name tag
+    // and status.
+    [Fact]
+    public void LineupShowsEveryPick()
+    {
+        ulong lobby = Game.HostLobby();
+        using var bob = new OtherPlayer("Bob", 1002, $"+connect_lobby {lobby}");
+        Assert.True(Game.Until(() => SteamLobby.Members.Count == 2, 20f));
+        Game.Do("click Select character");
+        Game.Do("click Bear");
+        Game.Do("click BearMidnight");
+        Game.Do("click Confirm");
+        bob.Do("click Select character");
+        bob.Do("click Fox");
+        bob.Do("click Confirm");
+        bob.Do("click Ready");
+
+        Assert.True(Game.ScreenShows("BonkCoop_Lobby_Fox"));
+        string screen = Game.Screen();
+        Assert.Contains("BonkCoop_Lobby_Bear", screen);
+        Assert.Matches(@"  Bob\n  Ready\n", screen);
+        Assert.Matches(@"  Alice\n  In menu\n", screen);
+        Color dressed = GameObject.Find("BonkCoop_Lobby_Bear").GetComponentInChildren<Renderer>().material.color;
+        Assert.Equal(UiKit.FindSkin("BearMidnight").color, dressed);
+        Assert.True(bob.ScreenShows("BonkCoop_Lobby_Bear"));
         Game.ToMenu();
     }
 }

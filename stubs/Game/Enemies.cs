@@ -276,7 +276,7 @@ namespace Assets.Scripts.Managers
             if (GameStandIn.LocalBody() == null || health == null || health.hp <= 0) return;
             _nextWave = Time.time + waveInterval;
             waveNumber++;
-            int n = Mathf.Min(1 + waveNumber / 2 + extraPerWave, maxEnemies - enemies.Count);
+            int n = Mathf.Min(Mathf.Min(1 + waveNumber / 3, 3) + extraPerWave, maxEnemies - enemies.Count);
             int kinds = Mathf.Min(waveNumber, WaveKinds.Length);
             for (int i = 0; i < n; i++)
                 SpawnEnemy(DataManager.Instance.GetEnemyData(WaveKinds[Random.Range(0, kinds)]), waveNumber, false, EEnemyFlag.None, true);
@@ -324,7 +324,7 @@ namespace Assets.Scripts.Managers
             e.waveNumber = wave;
             e.isBoss = boss;
             e.rb = rb;
-            e.maxHp = e.hp = data.hp * (elite ? 3f : 1f) * (1f + 0.05f * wave);
+            e.maxHp = e.hp = data.hp * (elite ? 3f : 1f) * (1f + 0.02f * wave);
             enemies[e.id] = e;
             return e;
         }

@@ -111,7 +111,6 @@ public static partial class GameStandIn
     /// "InteractableChest" or "Chest"), through the game's own CanInteract and Interact.</summary>
     public static string UseNearest(string typeName)
     {
-        if (typeName == "DBG") return Describe();
         var body = LocalBody();
         if (body == null) return "Not in a run";
         BaseInteractable best = null;
