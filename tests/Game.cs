@@ -2,9 +2,16 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Assets.Scripts.Actors.Player;
+using BonkCoop;
 using BonkCoop.Steam;
 using BonkCoop.UI;
 using Example;
+using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +27,14 @@ public static class Game
     public static string SteamDir => Path.Combine(Root, "steam");
     static readonly StringBuilder _log = new();
     static bool _started;
+    static Plugin _plugin;
+
+    /// <summary>One of the plugin's settings, as the config file holds it.</summary>
+    public static BepInEx.Configuration.ConfigEntry<int> Setting(string key)
+    {
+        Start();
+        return _plugin.Config.Bind("Testing", key, 0);
+    }
 
     public static void Start()
     {
@@ -30,7 +45,7 @@ public static class Game
         Environment.SetEnvironmentVariable("STEAM_USER_NAME", "Alice");
         Environment.SetEnvironmentVariable("STEAM_SHARE_DIR", SteamDir);
         Console.SetOut(TextWriter.Synchronized(new StringWriter(_log)));
-        Host.Start(Dir);
+        _plugin = Host.Start(Dir);
         Host.Wait(0.5f);
     }
 
@@ -47,13 +62,40 @@ public static class Game
 
     public static string Screen() => Host.Run("screen");
 
-    /// <summary>Back on the main menu, out of any lobby, as the tests before may have left it.</summary>
+    /// <summary>Back on the main menu, out of any lobby and with no lobby pick, as the tests before
+    /// may have left it.</summary>
     public static void ToMenu()
     {
         Start();
         if (SteamLobby.State != SteamLobby.LobbyState.None) SteamLobby.Leave();
+        SteamLobby.SetCharacter("", "");
         if (MultiplayerScreen.IsOpen) MultiplayerScreen.Close();
-        Host.Wait(0.2f);
+        if (SceneManager.GetActiveScene().name != "MainMenu") SceneManager.LoadScene("MainMenu");
+        Assert.True(ScreenShows("[button] Multiplayer"));
+    }
+
+    /// <summary>Alice hosts, Bob joins and both pick (Bear, Fox); the host starts Desert, tier 2,
+    /// Swarm, and both are in the run.</summary>
+    public static OtherPlayer RunTogether()
+    {
+        ulong lobby = HostLobby();
+        var bob = new OtherPlayer("Bob", 1002, $"+connect_lobby {lobby}");
+        Assert.True(Until(() => SteamLobby.Members.Count == 2, 20f));
+        foreach (string c in new[] { "click Select character", "click Fox", "click Confirm", "click Ready" }) bob.Do(c);
+        foreach (string c in new[] { "click Select character", "click Bear", "click Confirm", "click Ready" }) Do(c);
+        Assert.True(ScreenShows("[button] Start\n"));
+        foreach (string c in new[] { "click Start", "click Desert", "click Tier 2", "click Swarm", "click Start run" }) Do(c);
+        Assert.True(bob.WaitFor("Joining host's run"));
+        Assert.True(Until(() => CoopManager.Remotes.Any(r => r.Root != null), 20f));
+        return bob;
+    }
+
+    /// <summary>A run alone from the main menu: Play, the first character, the first map.</summary>
+    public static void PlaySolo()
+    {
+        foreach (string c in new[] { "click Play", "click Confirm", "click Start run" }) Do(c);
+        Assert.True(Until(() => MyPlayer.Instance != null && MyPlayer.Instance.playerRenderer != null));
+        Host.Wait(0.5f);
     }
 
     /// <summary>Hosts a lobby from the main menu; returns its id.</summary>
@@ -76,6 +118,15 @@ public static class Game
             Host.Frame();
         }
         return true;
+    }
+
+    /// <summary>Where the screen dump puts a named world object, or null.</summary>
+    public static Vector3? Position(string screen, string name)
+    {
+        var m = Regex.Match(screen, $@"(?m)^\s*{Regex.Escape(name)} \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
+        if (!m.Success) return null;
+        float F(int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
+        return new Vector3(F(1), F(2), F(3));
     }
 
     public static bool ScreenShows(string text, float seconds = 10f) => Until(() => Screen().Contains(text), seconds);

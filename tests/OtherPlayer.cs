@@ -40,7 +40,9 @@ public sealed class OtherPlayer : IDisposable
     public bool WaitFor(string text, float seconds = 20f) => Game.Until(() => Output.Contains(text), seconds);
 
     /// <summary>The other player's screen as its dump prints it, once it shows the text.</summary>
-    public bool ScreenShows(string text, float seconds = 20f)
+    public bool ScreenShows(string text, float seconds = 20f) => ScreenMatches(s => s.Contains(text), seconds);
+
+    public bool ScreenMatches(Func<string, bool> test, float seconds = 20f)
     {
         var clock = Stopwatch.StartNew();
         while (clock.Elapsed.TotalSeconds < seconds)
@@ -48,13 +50,18 @@ public sealed class OtherPlayer : IDisposable
             int from = Output.Length;
             Do("screen");
             if (!Game.Until(() => Output.IndexOf("-- World --", from, StringComparison.Ordinal) >= 0, 5f)) return false;
-            if (Output.Substring(from).Contains(text)) return true;
+            if (test(Output.Substring(from))) return true;
         }
         return false;
     }
 
+    /// <summary>Stops the process where it is, as a game that hangs would, and lets it go on.</summary>
+    public void Stop() => Process.Start("kill", $"-STOP {_process.Id}").WaitForExit();
+    public void Resume() => Process.Start("kill", $"-CONT {_process.Id}").WaitForExit();
+
     public void Dispose()
     {
+        Resume();
         try { Do("quit"); _process.WaitForExit(5000); } catch { }
         if (!_process.HasExited) _process.Kill();
         _process.Dispose();
