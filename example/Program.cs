@@ -76,6 +76,22 @@ public static class Host
                 string[] xz = arg.Split(' ');
                 GameStandIn.Walk(float.Parse(xz[0], CultureInfo.InvariantCulture), float.Parse(xz[1], CultureInfo.InvariantCulture));
                 return "walking";
+            case "goto":
+                // Walks to the named object and stops beside it.
+                GameObject target = GameObject.Find(arg);
+                if (target == null || GameStandIn.LocalBody() == null) return $"no {arg} to go to";
+                for (int i = 0; i < 1200; i++)
+                {
+                    Vector3 to = target.transform.position - GameStandIn.LocalBody().position;
+                    to.y = 0f;
+                    if (to.magnitude < 1.5f) break;
+                    GameStandIn.Walk(to.x, to.z);
+                    Frame();
+                }
+                GameStandIn.StopWalking();
+                return $"beside {arg}";
+            case "look":
+                return GameStandIn.Describe();
             case "stop":
                 GameStandIn.StopWalking();
                 return "stopped";
@@ -97,7 +113,7 @@ public static class Host
                 return "bye";
             default:
                 return "commands: click <label>, key <Escape|F7|F8|...>, clipboard <text>, wait <seconds>, screen, "
-                    + "walk <x> <z>, stop, pause, damage <n>, use <type>, joingame <friend>, steam, quit";
+                    + "walk <x> <z>, goto <object>, stop, look, pause, damage <n>, use <type>, joingame <friend>, steam, quit";
         }
     }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Globalization;
@@ -75,8 +74,8 @@ public static class Game
     }
 
     /// <summary>Alice hosts, Bob joins and both pick (Bear, Fox); the host starts Desert, tier 2,
-    /// Swarm, and both are in the run.</summary>
-    public static OtherPlayer RunTogether()
+    /// Swarm, and both are in the run. A late Bob hangs while the host starts, and goes on 4 s later.</summary>
+    public static OtherPlayer RunTogether(bool late = false)
     {
         ulong lobby = HostLobby();
         var bob = new OtherPlayer("Bob", 1002, $"+connect_lobby {lobby}");
@@ -84,9 +83,17 @@ public static class Game
         foreach (string c in new[] { "click Select character", "click Fox", "click Confirm", "click Ready" }) bob.Do(c);
         foreach (string c in new[] { "click Select character", "click Bear", "click Confirm", "click Ready" }) Do(c);
         Assert.True(ScreenShows("[button] Start\n"));
-        foreach (string c in new[] { "click Start", "click Desert", "click Tier 2", "click Swarm", "click Start run" }) Do(c);
+        foreach (string c in new[] { "click Start", "click Desert", "click Tier 2", "click Swarm" }) Do(c);
+        if (late) bob.Stop();
+        Do("click Start run");
+        if (late)
+        {
+            Host.Wait(4f);
+            bob.Resume();
+        }
         Assert.True(bob.WaitFor("Joining host's run"));
         Assert.True(Until(() => CoopManager.Remotes.Any(r => r.Root != null), 20f));
+        Assert.True(bob.ScreenShows("BossSpawner"));
         return bob;
     }
 
@@ -108,13 +115,12 @@ public static class Game
         return SteamLobby.LobbyId;
     }
 
-    /// <summary>Runs frames until the condition holds; false after the timeout.</summary>
+    /// <summary>Runs frames until the condition holds; false after that many seconds of game time.</summary>
     public static bool Until(Func<bool> condition, float seconds = 10f)
     {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
+        for (int frames = (int)(seconds / Host.FrameTime); !condition(); frames--)
         {
-            if (clock.Elapsed.TotalSeconds > seconds) return false;
+            if (frames <= 0) return false;
             Host.Frame();
         }
         return true;
