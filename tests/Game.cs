@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using Assets.Scripts.Actors.Player;
 using BonkCoop;
 using BonkCoop.Steam;
+using BonkCoop.Sync;
 using BonkCoop.UI;
 using Example;
 using UnityEngine;
@@ -94,6 +95,8 @@ public static class Game
         Assert.True(bob.WaitFor("Joining host's run"));
         Assert.True(Until(() => CoopManager.Remotes.Any(r => r.Root != null), 20f));
         Assert.True(bob.ScreenShows("BossSpawner"));
+        // A revive in the test before leaves its short protection from damage.
+        Assert.True(Until(() => !DownedSync.Protected));
         return bob;
     }
 

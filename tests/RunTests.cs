@@ -68,8 +68,9 @@ public class RunTests
         Assert.True(bob.ScreenMatches(s => Game.Position(s, "BonkCoop_Remote_1001") is Vector3 p && Mathf.Abs(p.x - x) < 0.2f));
         Assert.True(bob.ScreenShows("[label] Alice"));
 
+        int mark = Game.Mark();
         bob.Stop();
-        Assert.True(Game.Until(() => Game.Log.Contains("Player Bob left the run"), 10f));
+        Assert.True(Game.Until(() => Game.Since(mark).Contains("Player Bob left the run"), 10f));
         Assert.DoesNotContain("BonkCoop_Remote_1002", Game.Screen());
         bob.Resume();
         Assert.True(Game.ScreenShows("BonkCoop_Remote_1002"));
