@@ -100,6 +100,26 @@ public static class Game
         return bob;
     }
 
+    /// <summary>Bob hosts, Alice joins from the friends list and both pick; Bob starts Forest, and
+    /// Alice plays it as a client.</summary>
+    public static OtherPlayer JoinBobsRun()
+    {
+        ToMenu();
+        var bob = new OtherPlayer("Bob", 1002);
+        Assert.True(bob.WaitFor("Multiplayer button added"));
+        foreach (string c in new[] { "click Multiplayer", "click Host game", "wait 0.5", "click Select character", "click Fox", "click Confirm", "click Ready" }) bob.Do(c);
+        Assert.True(bob.WaitFor("Picked Fox"));
+        Do("click Multiplayer");
+        Assert.True(ScreenShows("[button] Join"));
+        Do("click Join");
+        Assert.True(Until(() => SteamLobby.Members.Count == 2, 20f));
+        foreach (string c in new[] { "click Select character", "click Bear", "click Confirm", "click Ready" }) Do(c);
+        Assert.True(bob.ScreenShows("[button] Start\n"));
+        foreach (string c in new[] { "click Start", "click Forest", "click Start run" }) bob.Do(c);
+        Assert.True(Until(() => CoopManager.Remotes.Any(r => r.Root != null) && GameObject.Find("BossSpawner") != null, 20f));
+        return bob;
+    }
+
     /// <summary>A run alone from the main menu: Play, the first character, the first map.</summary>
     public static void PlaySolo()
     {
