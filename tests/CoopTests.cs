@@ -118,6 +118,10 @@ public class CoopTests
         Assert.True(Game.ScreenShows("Desert - stage 2", 15f));
         Assert.True(bob.ScreenShows("Desert - stage 2"));
         Assert.False(DownedSync.Downed);
+        // The next stage's map comes from the next seed of the shared sequence, on both.
+        int seed = int.Parse(Regex.Matches(Game.Log, @"Host starting run: \d+\|Desert\|1\|Swarm\|(-?\d+)\|").Last().Groups[1].Value);
+        Assert.Contains($"[seed] map: private random sequence seeded with {unchecked(seed + 7919)}", Game.Log);
+        Assert.True(bob.WaitFor($"[seed] map: private random sequence seeded with {unchecked(seed + 7919)}"));
         Game.ToMenu();
     }
 
