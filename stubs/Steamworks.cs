@@ -93,8 +93,6 @@ public sealed class Callback<T> : ISteamResult
 
 public static class SteamAPI
 {
-    public static bool Init() { SteamStandIn.Start(); return true; }
-    public static bool IsSteamRunning() => true;
     public static void RunCallbacks() => SteamStandIn.RunCallbacks();
     public static void Shutdown() => SteamStandIn.Shutdown();
 }

@@ -112,11 +112,11 @@ public static class Game
         Do("click Multiplayer");
         Assert.True(ScreenShows("[button] Join"));
         Do("click Join");
-        Assert.True(Until(() => SteamLobby.Members.Count == 2, 20f));
+        Assert.True(ScreenShows("Bob's Lobby", 20f));
         foreach (string c in new[] { "click Select character", "click Bear", "click Confirm", "click Ready" }) Do(c);
         Assert.True(bob.ScreenShows("[button] Start\n"));
         foreach (string c in new[] { "click Start", "click Forest", "click Start run" }) bob.Do(c);
-        Assert.True(Until(() => CoopManager.Remotes.Any(r => r.Root != null) && GameObject.Find("BossSpawner") != null, 20f));
+        Assert.True(Until(() => CoopManager.Remotes.Any(r => r.Root != null) && GameObject.Find("BossSpawner") != null, 20f), Log);
         return bob;
     }
 

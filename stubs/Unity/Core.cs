@@ -32,7 +32,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_Name; set => m_Name = value; }
 
-        public int GetInstanceID() => (int)(long)Pointer;
 
         public static implicit operator bool(Object o) => World.Alive(o);
 
@@ -333,10 +332,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.Done = true;
-        }
 
     }
 
@@ -403,11 +398,6 @@ namespace UnityEngine
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
-        public Vector3 localEulerAngles
-        {
-            get => m_LocalRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
 
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
@@ -496,7 +486,6 @@ namespace UnityEngine
             list.Insert(Math.Clamp(index, 0, list.Count), this);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => m_Children.ToList().GetEnumerator();
     }

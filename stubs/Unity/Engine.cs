@@ -52,29 +52,15 @@ public enum KeyCode
 public static class Input
 {
     private static readonly HashSet<KeyCode> Down = new();
-    private static readonly HashSet<KeyCode> Up = new();
-    private static readonly Dictionary<string, float> Axes = new();
 
     public static Vector3 mousePosition { get; set; }
 
     public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-    public static bool GetKey(KeyCode key) => Down.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-    public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out float v) ? v : 0f;
-    public static float GetAxisRaw(string axisName) => Math.Sign(GetAxis(axisName));
 
     /// <summary>Stand-in only: the key goes down for the next frame.</summary>
     public static void PressKey(KeyCode key) => Down.Add(key);
 
-    /// <summary>Stand-in only: the axis holds this value until set again.</summary>
-    public static void SetAxis(string axisName, float value) => Axes[axisName] = value;
-
-    internal static void EndFrame()
-    {
-        Up.Clear();
-        Up.UnionWith(Down);
-        Down.Clear();
-    }
+    internal static void EndFrame() => Down.Clear();
 }
 
 /// <summary>Xorshift128 generator; the same seed gives the same sequence, and state restores it exactly.</summary>
@@ -129,7 +115,6 @@ public static class Random
 public static class Application
 {
     public static bool runInBackground { get; set; }
-    public static bool isFocused => true;
     public static string version => "1.0";
 
     public static void Quit() { }
@@ -159,7 +144,6 @@ public static class Debug
     public static void Log(object message) => Console.Out.WriteLine($"[Unity] {message}");
     public static void LogWarning(object message) => Console.Out.WriteLine($"[Unity] Warning: {message}");
     public static void LogError(object message) => Console.Out.WriteLine($"[Unity] Error: {message}");
-    public static void LogException(Exception exception) => Console.Out.WriteLine($"[Unity] {exception}");
 }
 
 /// <summary>Stand-in only: the host drives the engine with this, one call per frame.</summary>

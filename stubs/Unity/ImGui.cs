@@ -82,8 +82,6 @@ public static class GUI
 
     public static GUISkin skin { get; set; } = new();
     public static Color color { get; set; } = Color.white;
-    public static Color backgroundColor { get; set; } = Color.white;
-    public static Color contentColor { get; set; } = Color.white;
     public static int depth { get; set; }
     public static bool enabled { get; set; } = true;
 

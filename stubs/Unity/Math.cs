@@ -23,7 +23,6 @@ public static class Mathf
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Round(float f) => MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
@@ -224,20 +223,6 @@ public struct Quaternion : IEquatable<Quaternion>
 
     private static Vector3 zeroVector => Vector3.zero;
 
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        float cos = Dot(a, b), sign = cos < 0f ? -1f : 1f;
-        cos *= sign;
-        float wa = 1f - t, wb = t * sign;
-        if (cos < 0.9995f)
-        {
-            float theta = MathF.Acos(cos), sin = MathF.Sin(theta);
-            wa = MathF.Sin((1f - t) * theta) / sin;
-            wb = MathF.Sin(t * theta) / sin * sign;
-        }
-        return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-    }
 
     public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
     {

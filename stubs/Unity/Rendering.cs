@@ -191,14 +191,6 @@ namespace UnityEngine
         protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.one);
     }
 
-    public enum ForceMode
-    {
-        Force = 0,
-        Acceleration = 5,
-        Impulse = 1,
-        VelocityChange = 2,
-    }
-
     /// <summary>Moved by the engine each frame by its velocity unless kinematic; no collisions.</summary>
     public class Rigidbody : Component
     {
@@ -211,19 +203,7 @@ namespace UnityEngine
 
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
-        public void MovePosition(Vector3 p) => transform.position = p;
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            velocity += mode switch
-            {
-                ForceMode.Force => force * Time.deltaTime / mass,
-                ForceMode.Acceleration => force * Time.deltaTime,
-                ForceMode.Impulse => force / mass,
-                _ => force,
-            };
-        }
 
         internal void Integrate(float dt)
         {

@@ -32,14 +32,6 @@ public enum FontStyles
     Strikethrough = 64,
 }
 
-public enum TextOverflowModes
-{
-    Overflow,
-    Ellipsis,
-    Masking,
-    Truncate,
-}
-
 /// <summary>A font asset: only its name matters here.</summary>
 public class TMP_FontAsset : ScriptableObject
 {
@@ -60,8 +52,6 @@ public abstract class TMP_Text : MaskableGraphic
     public bool enableAutoSizing;
     public FontStyles fontStyle = FontStyles.Normal;
     public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
-    public bool enableWordWrapping = true;
-    public TextOverflowModes overflowMode = TextOverflowModes.Overflow;
     public bool richText = true;
 
     /// <summary>Stand-in: the text as it reads on screen (tags applied, case styles applied).</summary>

@@ -25,7 +25,6 @@ namespace UnityEngine
 
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder;
-        public bool overrideSorting;
         public Camera worldCamera;
 
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;

@@ -30,14 +30,11 @@ public class Image : MaskableGraphic
 
     public Sprite sprite;
     public Type type = Type.Simple;
-    public bool preserveAspect;
-    public float fillAmount = 1f;
 }
 
 public class RawImage : MaskableGraphic
 {
     public Texture texture;
-    public Rect uvRect = new(0f, 0f, 1f, 1f);
 }
 
 public struct ColorBlock

@@ -63,10 +63,6 @@ namespace UnityEngine.Events
             Calls.Add(call.Fn);
         }
 
-        public void RemoveListener(UnityAction call)
-        {
-            Calls.Remove(call.Fn);
-        }
 
         public void Invoke()
         {
