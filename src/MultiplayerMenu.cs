@@ -89,10 +89,11 @@ namespace BonkCoop
             // One step below Unlocks, at the same spacing as Play to Unlocks.
             copy.transform.SetSiblingIndex(source.GetSiblingIndex() + 1);
             RectTransform rect = copy.GetComponent<RectTransform>();
-            rect.anchoredPosition += ((RectTransform)source).anchoredPosition - menu.btnPlay.GetComponent<RectTransform>().anchoredPosition;
+            rect.anchoredPosition += source.GetComponent<RectTransform>().anchoredPosition - menu.btnPlay.GetComponent<RectTransform>().anchoredPosition;
 
+            // A new event drops the Unlocks click the copy carried over.
             Button button = copy.GetComponent<Button>();
-            button.onClick.RemoveAllListeners();
+            button.onClick = new Button.ButtonClickedEvent();
             button.onClick.AddListener((Action)(() => MultiplayerScreen.Open(menu)));
             Plugin.Log.LogInfo("Multiplayer button added");
         }

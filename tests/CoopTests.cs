@@ -53,6 +53,7 @@ public class CoopTests
         Game.Do("wait 0.5");
         Game.Do("stop");
         Assert.True((MyPlayer.Instance.transform.position - at).magnitude < 0.05f);
+        Assert.True(bob.ScreenShows("  Alice\n  DOWN"));
         Assert.True(bob.ScreenShows("Reviving Alice..."));
         Assert.True(Game.ScreenShows("Revived by Bob!"));
         Assert.False(DownedSync.Downed);

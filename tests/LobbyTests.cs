@@ -37,7 +37,7 @@ public class LobbyTests
         using (var bob = new OtherPlayer("Bob", 1002))
         {
             bob.Do("click Multiplayer");
-            Assert.True(bob.ScreenShows("[button] Join"), bob.Output + "\n" + SteamStandIn.Describe());
+            Assert.True(bob.ScreenShows("[button] Join"));
             bob.Do("click Join");
             Assert.True(bob.ScreenShows("Alice's Lobby"));
             Assert.True(Game.ScreenShows("Bob"));

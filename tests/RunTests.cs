@@ -27,6 +27,11 @@ public class RunTests
         Assert.Equal("Bear", MyPlayer.Instance.playerRenderer.characterData.eCharacter.ToString());
         Assert.False(MultiplayerScreen.IsOpen);
         Assert.DoesNotContain("Leave lobby", Game.Screen());
+
+        // Job 2: back on the main menu while in the lobby, the lobby screen opens by itself.
+        Game.Do("pause");
+        Game.Do("click Exit");
+        Assert.True(Game.ScreenShows("Alice's Lobby"));
         Game.ToMenu();
     }
 
@@ -141,6 +146,11 @@ public class RunTests
         var icon = Object.FindObjectOfType<Assets.Scripts.Camera.MinimapCamera>().playerIcon;
         Assert.Equal(icon.gameObject.layer, marker.layer);
         Assert.Contains(marker.GetComponentsInChildren<Renderer>(), r => r.material.color == MinimapMarkers.ColorFor(1002));
+
+        // A downed teammate's arrow turns red, and the minimap's edge arrow points at them.
+        bob.Do("damage 1000");
+        Assert.True(Game.ScreenShows("MinimapArrow"));
+        Assert.Contains(marker.GetComponentsInChildren<Renderer>(), r => r.material.color.r == 1f && r.material.color.g < 0.3f);
         Game.ToMenu();
     }
 }
