@@ -78,9 +78,7 @@ public static class Game
     /// Swarm, and both are in the run. A late Bob hangs while the host starts, and goes on 4 s later.</summary>
     public static OtherPlayer RunTogether(bool late = false)
     {
-        ulong lobby = HostLobby();
-        var bob = new OtherPlayer("Bob", 1002, $"+connect_lobby {lobby}");
-        Assert.True(Until(() => SteamLobby.Members.Count == 2, 20f));
+        var bob = HostWithBob(out _);
         foreach (string c in new[] { "click Select character", "click Fox", "click Confirm", "click Ready" }) bob.Do(c);
         foreach (string c in new[] { "click Select character", "click Bear", "click Confirm", "click Ready" }) Do(c);
         Assert.True(ScreenShows("[button] Start\n"));
@@ -126,6 +124,15 @@ public static class Game
         foreach (string c in new[] { "click Play", "click Confirm", "click Start run" }) Do(c);
         Assert.True(Until(() => MyPlayer.Instance != null && MyPlayer.Instance.playerRenderer != null));
         Host.Wait(0.5f);
+    }
+
+    /// <summary>Alice hosts a lobby and Bob joins it from his command line.</summary>
+    public static OtherPlayer HostWithBob(out ulong lobby)
+    {
+        lobby = HostLobby();
+        var bob = new OtherPlayer("Bob", 1002, $"+connect_lobby {lobby}");
+        Assert.True(Until(() => SteamLobby.Members.Count == 2, 20f));
+        return bob;
     }
 
     /// <summary>Hosts a lobby from the main menu; returns its id.</summary>

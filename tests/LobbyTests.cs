@@ -118,9 +118,7 @@ public class LobbyTests
     [Fact]
     public void LobbyScreenFlow()
     {
-        ulong lobby = Game.HostLobby();
-        using var bob = new OtherPlayer("Bob", 1002, $"+connect_lobby {lobby}");
-        Assert.True(Game.Until(() => SteamLobby.Members.Count == 2, 20f));
+        using var bob = Game.HostWithBob(out ulong lobby);
 
         Game.Do("click Select character");
         Assert.True(Game.ScreenShows("Choose a character"));
@@ -164,9 +162,7 @@ public class LobbyTests
     [Fact]
     public void LineupShowsEveryPick()
     {
-        ulong lobby = Game.HostLobby();
-        using var bob = new OtherPlayer("Bob", 1002, $"+connect_lobby {lobby}");
-        Assert.True(Game.Until(() => SteamLobby.Members.Count == 2, 20f));
+        using var bob = Game.HostWithBob(out _);
         Game.Do("click Select character");
         Game.Do("click Bear");
         Game.Do("click BearMidnight");

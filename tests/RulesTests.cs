@@ -57,9 +57,7 @@ public class RulesTests
     [Fact]
     public void ClientRefusesABadStart()
     {
-        ulong lobby = Game.HostLobby();
-        using var bob = new OtherPlayer("Bob", 1002, $"+connect_lobby {lobby}");
-        Assert.True(Game.Until(() => SteamLobby.Members.Count == 2, 20f));
+        using var bob = Game.HostWithBob(out ulong lobby);
         SteamMatchmaking.SetLobbyData(new CSteamID(lobby), "start", "1|NoSuchMap|0||5|0");
         Assert.True(bob.WaitFor("Couldn't start the host's run:"));
         Assert.True(bob.ScreenShows("Couldn't start the host's run. Check the log."));
