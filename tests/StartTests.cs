@@ -12,6 +12,8 @@ public class StartTests
     {
         Game.Start();
         string log = Game.Log;
+        // Without the game's native code the shared-code check steps aside and every hook goes in.
+        Assert.Contains("Shared code check unavailable (DllNotFoundException); every hook is applied", log);
         Assert.Matches(@"Hooks: [1-9]\d* added, 0 skipped for safety", log);
         Assert.Contains("Interactables patched: 16", log);
         Assert.Contains("BonkCoop 0.2.3 loaded!", log);
