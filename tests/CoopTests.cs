@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Assets.Scripts.Actors.Player;
@@ -116,7 +117,7 @@ public class CoopTests
         bob.Do("goto Portal");
         Assert.True(Game.ScreenShows("Bob entered the portal\n  Next stage in"));
         Assert.True(bob.ScreenShows("Bob entered the portal"));
-        Assert.True(Game.ScreenShows("Desert - stage 2", 15f));
+        Assert.True(Game.ScreenShows("Desert - stage 2", 15f), Game.Log.Substring(Game.Log.Length / 2));
         Assert.True(bob.ScreenShows("Desert - stage 2"));
         Assert.False(DownedSync.Downed);
         // The next stage's map comes from the next seed of the shared sequence, on both.
@@ -134,10 +135,11 @@ public class CoopTests
         using var bob = Game.RunTogether();
         bob.Do("goto BossSpawner");
         bob.Do("use BossSpawner");
-        Assert.True(bob.WaitFor("Asked host to use InteractableBossSpawner"), bob.Output);
+        Assert.True(bob.WaitFor("Asked host to use InteractableBossSpawner"));
         Assert.True(Game.Until(() => Game.Log.Contains("Used InteractableBossSpawner for a teammate")));
-        bob.Do("goto Ground");
-        bob.Do("use ShrineChallenge");
+        // Bob goes to the middle, then away from the shrine, so it is more than 6 units off.
+        Vector3 away = -GameObject.Find("ShrineChallenge").transform.position.normalized;
+        foreach (string c in new[] { "goto Ground", $"walk {away.x.ToString(CultureInfo.InvariantCulture)} {away.z.ToString(CultureInfo.InvariantCulture)}", "wait 2", "stop", "use ShrineChallenge" }) bob.Do(c);
         Assert.True(bob.WaitFor("Ignored InteractableShrineChallenge use: player isn't next to it"));
 
         int chests = Regex.Matches(Game.Screen(), @"(?m)^Chest ").Count;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Assets.Scripts.Managers;
@@ -87,6 +88,10 @@ public class RulesTests
         using var bob = Game.RunTogether();
         Vector3 spawner = GameObject.Find("BossSpawner").transform.position;
         BinaryReader Request(Vector3 at) => Packet(w => { w.Write("InteractableBossSpawner"); w.Write(at.x); w.Write(at.y); w.Write(at.z); });
+        Vector3 away = -spawner.normalized;
+        bob.Do($"walk {away.x.ToString(CultureInfo.InvariantCulture)} {away.z.ToString(CultureInfo.InvariantCulture)}");
+        Assert.True(Game.Until(() => CoopManager.Remotes.Any(r => (r.CurrentPosition - spawner).magnitude > 15f), 20f));
+        bob.Do("stop");
         int mark = Game.Mark();
         InteractSync.Handle(PacketType.InteractRequest, Request(spawner), 1002);
         Assert.Contains("Ignored request to use InteractableBossSpawner: that player isn't next to it", Game.Since(mark));
