@@ -112,11 +112,13 @@ public class CoopTests
         Game.Do("use BossSpawner");
         Assert.True(Game.Until(() => GameObject.Find("Portal") != null, 40f));
         Assert.True(bob.ScreenShows("The exit portal is open!"));
-        Game.Do("damage 1000");
-        Assert.True(DownedSync.Downed);
         bob.Do("goto Portal");
         Assert.True(Game.ScreenShows("Bob entered the portal\n  Next stage in"));
         Assert.True(bob.ScreenShows("Bob entered the portal"));
+        // Alice goes down just before the stage changes (so the enemies have little time on Bob).
+        Assert.True(Game.ScreenShows("Next stage in 2", 15f));
+        Game.Do("damage 1000");
+        Assert.True(DownedSync.Downed);
         Assert.True(Game.ScreenShows("Desert - stage 2", 15f), Game.Log.Substring(Game.Log.Length / 2));
         Assert.True(bob.ScreenShows("Desert - stage 2"));
         Assert.False(DownedSync.Downed);
