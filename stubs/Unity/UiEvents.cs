@@ -32,11 +32,6 @@ namespace UnityEngine.Events
         // Runtime listeners; persistent (serialized) listeners don't exist in the stand-in.
         internal readonly List<Delegate> Calls = new();
 
-        public void RemoveAllListeners()
-        {
-            Calls.Clear();
-        }
-
         /// <summary>
         /// Stand-in hook for Instantiate: a copied event keeps only persistent listeners, and there
         /// are none here, so the copy is a fresh empty event of the same type.
