@@ -74,6 +74,7 @@ namespace BonkCoop
                     CoopNet.Transport = null;
                     EnemySync.Reset();
                     MinimapMarkers.Clear();
+                    DownedSync.Tick(GetLocalPlayer());
                     return;
                 }
 

@@ -216,39 +216,52 @@ public class RemotePlayer
         // Cloning under an inactive holder keeps the copy's scripts from waking up before they are
         // stripped.
         holder.SetActive(false);
-        var go = Object.Instantiate(me.playerRenderer.gameObject, holder.transform);
-        go.name = $"BonkCoop_Remote_{PeerId}";
-
-        // Keep the PlayerRenderer, outlines and Unity's own components, but drop colliders, rigidbodies
-        // and the game's scripts, which would act on a player who isn't in this scene.
-        foreach (var comp in go.GetComponentsInChildren<Component>(true))
+        GameObject go = null;
+        try
         {
-            if (comp == null) continue;
-            var it = comp.GetIl2CppType();
-            string ns = it.Namespace ?? "";
-            string nm = it.Name;
-            bool unity = ns.StartsWith("UnityEngine") || ns.StartsWith("TMPro");
-            if (nm == "PlayerRenderer" || nm == "Outline") continue;
-            // Unity and TMP components stay unless they are colliders or rigidbodies. Every other
-            // script is removed at once, before the clone is activated.
-            if (unity && comp.TryCast<Collider>() == null && comp.TryCast<Rigidbody>() == null) continue;
-            Object.DestroyImmediate(comp);
+            go = Object.Instantiate(me.playerRenderer.gameObject, holder.transform);
+            go.name = $"BonkCoop_Remote_{PeerId}";
+
+            // Keep the PlayerRenderer, outlines and Unity's own components, but drop colliders, rigidbodies
+            // and the game's scripts, which would act on a player who isn't in this scene.
+            foreach (var comp in go.GetComponentsInChildren<Component>(true))
+            {
+                if (comp == null) continue;
+                var it = comp.GetIl2CppType();
+                string ns = it.Namespace ?? "";
+                string nm = it.Name;
+                bool unity = ns.StartsWith("UnityEngine") || ns.StartsWith("TMPro");
+                if (nm == "PlayerRenderer" || nm == "Outline") continue;
+                // Unity and TMP components stay unless they are colliders or rigidbodies. Every other
+                // script is removed at once, before the clone is activated.
+                if (unity && comp.TryCast<Collider>() == null && comp.TryCast<Rigidbody>() == null) continue;
+                Object.DestroyImmediate(comp);
+            }
+
+            // Keeps the world pose when the clone leaves the holder, so the holder can be destroyed.
+            go.transform.SetParent(null, true);
+            Object.Destroy(holder);
+            go.SetActive(true);
+
+            _renderer = go.GetComponent<PlayerRenderer>();
+            if (_renderer != null)
+            {
+                // The copy is cut off from the local player's movement, so it doesn't mirror your own
+                // motion.
+                _renderer.playerMovement = null;
+                BonkCoop.UI.UiKit.DressModel(go, _renderer, data, BonkCoop.UI.UiKit.FindSkin(Skin));
+            }
+            else Plugin.Log.LogWarning($"Model copy for {DisplayName} has no character renderer");
         }
-
-        // Keeps the world pose when the clone leaves the holder, so the holder can be destroyed.
-        go.transform.SetParent(null, true);
-        Object.Destroy(holder);
-        go.SetActive(true);
-
-        _renderer = go.GetComponent<PlayerRenderer>();
-        if (_renderer != null)
+        catch
         {
-            // The copy is cut off from the local player's movement, so it doesn't mirror your own
-            // motion.
-            _renderer.playerMovement = null;
-            BonkCoop.UI.UiKit.DressModel(go, _renderer, data, BonkCoop.UI.UiKit.FindSkin(Skin));
+            // A failed build leaves nothing behind: the holder, the half-built copy and its
+            // renderer go, and the remote keeps (or gets) its capsule.
+            Object.Destroy(holder);
+            if (go != null) Object.Destroy(go);
+            _renderer = null;
+            throw;
         }
-        else Plugin.Log.LogWarning($"Model copy for {DisplayName} has no character renderer");
         _isCapsule = false;
         Plugin.Log.LogInfo($"Built {Character} model for {DisplayName}");
         return go;

@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Assets.Scripts.Actors.Player;
 using Assets.Scripts.Inventory__Items__Pickups;
 using Assets.Scripts.Managers;
+using BonkCoop.Net;
 using BonkCoop.Sync;
 using UnityEngine;
 using Xunit;
@@ -62,8 +63,9 @@ public class CoopTests
         Game.ToMenu();
     }
 
-    // Job 13's endings: alone for 10 s the death goes through; everyone down ends the run for all;
-    // outside co-op a death is the game's own.
+    // Job 13's endings: alone for 10 s (the teammate back on the menu, or gone and co-op over)
+    // the death goes through; everyone down ends the run for all; outside co-op a death is the
+    // game's own.
     [Fact]
     public void DownedEndings()
     {
@@ -78,6 +80,15 @@ public class CoopTests
             Game.Do("wait 8");
             Assert.DoesNotContain("You died", Game.Screen());
             Assert.True(Game.ScreenShows("You died", 5f));
+        }
+        using (var bob = Game.RunTogether())
+        {
+            // Bob quits while Alice is down: co-op ends, and after 10 s alone her death goes through.
+            Game.Do("damage 1000");
+            bob.Do("quit");
+            Assert.True(Game.Until(() => !CoopNet.InCoop, 10f));
+            Assert.True(DownedSync.Downed);
+            Assert.True(Game.ScreenShows("You died", 15f));
         }
         using (var bob = Game.RunTogether())
         {

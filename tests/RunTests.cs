@@ -145,12 +145,12 @@ public class RunTests
         var marker = GameObject.Find("BonkCoop_MinimapTeammate");
         var icon = Object.FindObjectOfType<Assets.Scripts.Camera.MinimapCamera>().playerIcon;
         Assert.Equal(icon.gameObject.layer, marker.layer);
-        Assert.Contains(marker.GetComponentsInChildren<Renderer>(), r => r.material.color == MinimapMarkers.ColorFor(1002));
+        Assert.Contains(marker.GetComponentsInChildren<Renderer>(), r => r.sharedMaterial.color == MinimapMarkers.ColorFor(1002));
 
         // A downed teammate's arrow turns red, and the minimap's edge arrow points at them.
         bob.Do("damage 1000");
         Assert.True(Game.ScreenShows("MinimapArrow"));
-        Assert.Contains(marker.GetComponentsInChildren<Renderer>(), r => r.material.color.r == 1f && r.material.color.g < 0.3f);
+        Assert.Contains(marker.GetComponentsInChildren<Renderer>(), r => r.sharedMaterial.color.r == 1f && r.sharedMaterial.color.g < 0.3f);
         Game.ToMenu();
     }
 }

@@ -248,7 +248,9 @@ public static class DownedSync
             return;
         }
 
-        if (!CoopNet.InCoop)
+        // A player who is down when co-op ends still gets the checks below, so the alone
+        // timeout lets the death through.
+        if (!CoopNet.InCoop && !Downed)
         {
             return;
         }

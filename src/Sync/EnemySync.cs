@@ -487,7 +487,9 @@ public static partial class EnemySync
         if (_copies.TryGetValue(id, out var c))
         {
             _copies.Remove(id);
-            if (c.E != null) _copyByPtr.Remove(c.E.Pointer);
+            // Plain reference test: a destroyed copy compares equal to null in Unity, but its
+            // pointer entry must go too.
+            if (c.E is not null) _copyByPtr.Remove(c.E.Pointer);
         }
     }
 

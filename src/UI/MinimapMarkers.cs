@@ -8,6 +8,7 @@ public static class MinimapMarkers
     {
         public GameObject Root;
         public Material Fill;
+        public Material Outline;
         public Transform ArrowTarget;
     }
 
@@ -93,6 +94,7 @@ public static class MinimapMarkers
                 // even though the dictionary entry is still there.
                 if (!_markers.TryGetValue(rp.PeerId, out var mk) || mk.Root == null)
                 {
+                    if (mk != null) Remove(rp.PeerId);
                     mk = Make(layer);
                     _markers[rp.PeerId] = mk;
                 }
@@ -175,7 +177,12 @@ public static class MinimapMarkers
 
         var fill = MakePart(root.transform, layer, Palette[0]);
 
-        return new Marker { Root = root, Fill = fill.GetComponent<MeshRenderer>().material };
+        return new Marker
+        {
+            Root = root,
+            Fill = fill.GetComponent<MeshRenderer>().sharedMaterial,
+            Outline = outline.GetComponent<MeshRenderer>().sharedMaterial,
+        };
     }
 
     private static GameObject MakePart(Transform parent, int layer, Color color)
@@ -185,8 +192,9 @@ public static class MinimapMarkers
         var mf = go.AddComponent<MeshFilter>();
         mf.sharedMesh = _arrowMesh;
         var mr = go.AddComponent<MeshRenderer>();
-        // If the Unlit/Color shader is not found, copy the renderer's current material instead.
-        var mat = _shader != null ? new Material(_shader) : new Material(mr.sharedMaterial);
+        // If the Unlit/Color shader is not found, the built-in sprite shader, which builds include
+        // by default, is used instead: a fresh renderer has no material to copy.
+        var mat = new Material(_shader != null ? _shader : Shader.Find("Sprites/Default"));
         mat.color = color;
         mr.material = mat;
         mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -223,6 +231,9 @@ public static class MinimapMarkers
         }
         catch { }
         if (mk.Root != null) UnityEngine.Object.Destroy(mk.Root);
+        // Each marker made its own two materials, which go with it.
+        UnityEngine.Object.Destroy(mk.Fill);
+        UnityEngine.Object.Destroy(mk.Outline);
         _markers.Remove(id);
     }
 

@@ -124,8 +124,9 @@ public static class UiKit
         foreach (var t in go.GetComponentsInChildren<TMP_Text>(true))
         {
             // The original font size becomes the auto-size ceiling, so long text shrinks instead
-            // of overflowing. The floor is 18, or the original size if that is smaller.
-            var size = t.fontSize;
+            // of overflowing. The floor is 18, or the original size if that is smaller. A label
+            // that already auto-sizes keeps its ceiling, since its font size is the shrunk one.
+            var size = t.enableAutoSizing ? t.fontSizeMax : t.fontSize;
             t.text = text;
             t.enableAutoSizing = true;
             t.fontSizeMax = size;
