@@ -479,7 +479,7 @@ namespace BonkCoop
                 : "";
 
             string text =
-                $"BonkCoop {"0.2.3"}  |  {mode}{lag}\n" +
+                $"BonkCoop {Plugin.Version}  |  {mode}{lag}\n" +
                 $"players: {_remotes.Count}  sent: {_sent}  recv: {_received}\n" +
                 "F8 solo test on/off   F7 hide this";
 

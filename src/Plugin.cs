@@ -10,7 +10,7 @@ using System.Reflection;
 
 namespace BonkCoop
 {
-    [BepInPlugin("BonkCoop", "BonkCoop", "0.2.3")]
+    [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
     public class Plugin : BasePlugin
     {
         internal static ManualLogSource Log;
@@ -41,7 +41,7 @@ namespace BonkCoop
             ShowOverlay = Config.Bind("General", "ShowOverlay", false,
                 "Show the BonkCoop status box in the corner. Toggle in-game with F7.");
 
-            var harmony = new Harmony("BonkCoop");
+            var harmony = new Harmony(MyPluginInfo.PLUGIN_GUID);
 
             // Must be built before the loop below, which asks it whether a target's code is
             // shared.
@@ -101,7 +101,7 @@ namespace BonkCoop
 
             // Added last, so the config entries and patches are ready before its first Update.
             AddComponent<CoopManager>();
-            Log.LogInfo($"BonkCoop {"0.2.3"} loaded!");
+            Log.LogInfo($"BonkCoop {Version} loaded!");
         }
     }
 }
