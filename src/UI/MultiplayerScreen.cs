@@ -6,7 +6,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using LobbySteam = BonkCoop.Steam.SteamLobby;
 
 namespace BonkCoop.UI;
 
@@ -17,7 +16,7 @@ public static class MultiplayerScreen
     private static MainMenu _menu;
     private static string _shownKey;
     private static float _nextFriendScan;
-    private static List<LobbySteam.FriendLobby> _friendLobbies = new List<LobbySteam.FriendLobby>();
+    private static List<SteamLobby.FriendLobby> _friendLobbies = new List<SteamLobby.FriendLobby>();
     private static bool _open;
     private static float _pickStarted;
 
@@ -134,7 +133,7 @@ public static class MultiplayerScreen
         }
         PickingCharacter = true;
         _pickStarted = Time.unscaledTime;
-        LobbySteam.SetPicking(true);
+        SteamLobby.SetPicking(true);
         LobbyLineup.Hide();
         _root.SetActive(false);
         HideSelectionArrows(false);
@@ -175,7 +174,7 @@ public static class MultiplayerScreen
     public static void OnCharacterPicked(string character, string skin)
     {
         Plugin.Log.LogInfo($"Picked {character} (skin {skin}) for the lobby");
-        LobbySteam.SetCharacter(character, skin);
+        SteamLobby.SetCharacter(character, skin);
         ReturnFromPick();
     }
 
@@ -185,7 +184,7 @@ public static class MultiplayerScreen
         // stop advertising the character select screen
         if (PickingCharacter)
         {
-            LobbySteam.SetPicking(false);
+            SteamLobby.SetPicking(false);
         }
         PickingCharacter = false;
         PickingMap = false;
@@ -224,7 +223,7 @@ public static class MultiplayerScreen
         }
     }
 
-    public static string StatusText(LobbySteam.Member m, out Color color)
+    public static string StatusText(SteamLobby.Member m, out Color color)
     {
         if (m.Picking)
         {
@@ -320,18 +319,18 @@ public static class MultiplayerScreen
             CheckPickCancelled();
             return;
         }
-        if (Input.GetKeyDown(KeyCode.Escape) && LobbySteam.State == LobbySteam.LobbyState.None)
+        if (Input.GetKeyDown(KeyCode.Escape) && SteamLobby.State == SteamLobby.LobbyState.None)
         {
             Close();
             return;
         }
 
-        if (LobbySteam.State == LobbySteam.LobbyState.None && Time.unscaledTime >= _nextFriendScan)
+        if (SteamLobby.State == SteamLobby.LobbyState.None && Time.unscaledTime >= _nextFriendScan)
         {
             _nextFriendScan = Time.unscaledTime + 2f;
             try
             {
-                _friendLobbies = LobbySteam.FindFriendLobbies();
+                _friendLobbies = SteamLobby.FindFriendLobbies();
             }
             catch (Exception e)
             {
@@ -344,10 +343,10 @@ public static class MultiplayerScreen
         {
             _shownKey = key;
             Rebuild();
-            SelectFirstButton();
+            ClearSelection();
         }
 
-        if (LobbySteam.InLobby)
+        if (SteamLobby.InLobby)
         {
             LobbyLineup.Tick(_root.GetComponent<RectTransform>(), _root.GetComponent<Canvas>());
         }
@@ -358,7 +357,7 @@ public static class MultiplayerScreen
     }
 
     // clear the selection after a rebuild so nothing looks pre-selected
-    private static void SelectFirstButton()
+    private static void ClearSelection()
     {
         EventSystem system = EventSystem.current;
         if (system == null)
@@ -371,15 +370,15 @@ public static class MultiplayerScreen
     private static string StateKey()
     {
         StringBuilder sb = new StringBuilder();
-        sb.Append(LobbySteam.State).Append('|').Append(LobbySteam.Error).Append('|')
-            .Append(LobbySteam.IsHost);
-        List<LobbySteam.Member> members = LobbySteam.Members;
+        sb.Append(SteamLobby.State).Append('|').Append(SteamLobby.Error).Append('|')
+            .Append(SteamLobby.IsHost);
+        List<SteamLobby.Member> members = SteamLobby.Members;
         for (int i = 0; i < members.Count; i++)
         {
-            LobbySteam.Member m = members[i];
+            SteamLobby.Member m = members[i];
             sb.Append('|').Append(m.Id).Append(m.Name).Append(m.Ready).Append(m.Character).Append(m.Picking);
         }
-        if (LobbySteam.State == LobbySteam.LobbyState.None)
+        if (SteamLobby.State == SteamLobby.LobbyState.None)
         {
             for (int i = 0; i < _friendLobbies.Count; i++)
             {
@@ -397,12 +396,12 @@ public static class MultiplayerScreen
             UnityEngine.Object.Destroy(_content.GetChild(i).gameObject);
         }
 
-        switch (LobbySteam.State)
+        switch (SteamLobby.State)
         {
-            case LobbySteam.LobbyState.None: BuildChoose(); break;
-            case LobbySteam.LobbyState.Creating:
-            case LobbySteam.LobbyState.Joining: BuildChoose(); break;
-            case LobbySteam.LobbyState.InLobby: BuildLobby(); break;
+            case SteamLobby.LobbyState.None: BuildChoose(); break;
+            case SteamLobby.LobbyState.Creating:
+            case SteamLobby.LobbyState.Joining: BuildChoose(); break;
+            case SteamLobby.LobbyState.InLobby: BuildLobby(); break;
         }
     }
 
@@ -420,29 +419,29 @@ public static class MultiplayerScreen
     {
         Image panel = UiKit.MakePanel(_content, PanelX, PanelY, PanelW, PanelH);
         // title centered at the top of the box
-        UiKit.MakeLabel(panel.rectTransform, title, 20f, -14f, 440f, 60f, LeftX,
+        UiKit.MakeLabel(panel.rectTransform, title, 20f, -14f, 440f, 60f, 40f,
             TextAlignmentOptions.Center, null);
         return panel.rectTransform;
     }
 
     private static void ErrorLine(RectTransform panel, float y)
     {
-        if (!string.IsNullOrEmpty(LobbySteam.Error))
+        if (!string.IsNullOrEmpty(SteamLobby.Error))
         {
-            UiKit.MakeLabel(panel, LobbySteam.Error, 20f, y, 440f, 70f, 22f,
+            UiKit.MakeLabel(panel, SteamLobby.Error, 20f, y, 440f, 70f, 22f,
                 TextAlignmentOptions.Center, Red);
         }
     }
 
     private static void BuildChoose()
     {
-        bool creating = LobbySteam.State == LobbySteam.LobbyState.Creating;
-        bool joining = LobbySteam.State == LobbySteam.LobbyState.Joining;
+        bool creating = SteamLobby.State == SteamLobby.LobbyState.Creating;
+        bool joining = SteamLobby.State == SteamLobby.LobbyState.Joining;
         bool busy = creating || joining;
 
         LeftTitle("Multiplayer");
-        LeftButton(0, creating ? "Creating lobby..." : "Host game", LobbySteam.Host, !busy);
-        LeftButton(1, busy ? "Cancel" : "Back", busy ? (Action)LobbySteam.Leave : Close);
+        LeftButton(0, creating ? "Creating lobby..." : "Host game", SteamLobby.Host, !busy);
+        LeftButton(1, busy ? "Cancel" : "Back", busy ? (Action)SteamLobby.Leave : Close);
 
         RectTransform panel = RightPanel(joining ? "Joining lobby..." : "Join a friend");
         float y = -90f;
@@ -453,7 +452,7 @@ public static class MultiplayerScreen
         }
         else
         {
-            foreach (LobbySteam.FriendLobby f in _friendLobbies)
+            foreach (SteamLobby.FriendLobby f in _friendLobbies)
             {
                 if (y < -420f)
                 {
@@ -461,7 +460,7 @@ public static class MultiplayerScreen
                 }
                 ulong id = f.LobbyId;
                 UiKit.MakeLabel(panel, f.FriendName, 28f, y - 6f, 270f, 50f, 30f, TextAlignmentOptions.Left, null);
-                UiKit.MakeButton(panel, "Join", 310f, y, 140f, 56f, () => LobbySteam.Join(id), 28f);
+                UiKit.MakeButton(panel, "Join", 310f, y, 140f, 56f, () => SteamLobby.Join(id), 28f);
                 y -= 70f;
             }
         }
@@ -472,24 +471,24 @@ public static class MultiplayerScreen
     private static void BuildWaiting(string text)
     {
         LeftTitle("Multiplayer");
-        LeftButton(0, "Cancel", LobbySteam.Leave);
+        LeftButton(0, "Cancel", SteamLobby.Leave);
         UiKit.MakeLabel(RightPanel("Please wait"), text, 20f, -120f, 440f, 60f, 32f,
             TextAlignmentOptions.Center, Grey);
     }
 
     private static void BuildLobby()
     {
-        LeftTitle(LobbySteam.IsHost ? "Hosting" : "In lobby");
-        bool readied = LobbySteam.MyReady;
-        bool chosen = LobbySteam.MyCharacter.Length > 0;
+        LeftTitle(SteamLobby.IsHost ? "Hosting" : "In lobby");
+        bool readied = SteamLobby.MyReady;
+        bool chosen = SteamLobby.MyCharacter.Length > 0;
         LeftButton(0, chosen ? "Change character" : "Select character", StartCharacterPick, !readied);
         LeftButton(1, readied ? "Not ready" : (chosen ? "Ready" : "Ready (pick a character)"),
-            () => LobbySteam.SetReady(!LobbySteam.MyReady), chosen);
+            () => SteamLobby.SetReady(!SteamLobby.MyReady), chosen);
 
-        if (LobbySteam.IsHost)
+        if (SteamLobby.IsHost)
         {
             bool everyoneReady = true;
-            foreach (LobbySteam.Member m in LobbySteam.Members)
+            foreach (SteamLobby.Member m in SteamLobby.Members)
             {
                 if (!m.IsMe && !m.Ready)
                 {
@@ -504,13 +503,13 @@ public static class MultiplayerScreen
         else
         {
             UiKit.MakeLabel(_content, readied ? "Waiting for the host to start..." : "Click Ready when you're set",
-                LeftX, -608f, 520f, LeftX, 26f, TextAlignmentOptions.Left, Grey);
+                LeftX, -608f, 520f, 40f, 26f, TextAlignmentOptions.Left, Grey);
         }
-        LeftButton(LobbySteam.IsHost ? 3 : 2, "Leave lobby", LobbySteam.Leave);
+        LeftButton(SteamLobby.IsHost ? 3 : 2, "Leave lobby", SteamLobby.Leave);
 
         // right panel: lobby name, slots one to four
         string lobbyName = "";
-        foreach (LobbySteam.Member m in LobbySteam.Members)
+        foreach (SteamLobby.Member m in SteamLobby.Members)
         {
             if (m.IsOwner)
             {
@@ -518,11 +517,11 @@ public static class MultiplayerScreen
             }
         }
         RectTransform panel = RightPanel(lobbyName + "'s Lobby");
-        List<LobbySteam.Member> members = LobbySteam.Members;
+        List<SteamLobby.Member> members = SteamLobby.Members;
         float y = -86f;
         for (int i = 0; i < members.Count; i++)
         {
-            LobbySteam.Member m = members[i];
+            SteamLobby.Member m = members[i];
             UiKit.MakeLabel(panel, m.Name + (m.IsMe ? "  (you)" : ""), 28f, y, 300f, 38f, 30f, TextAlignmentOptions.Left, null);
             if (m.IsOwner)
             {
@@ -534,21 +533,21 @@ public static class MultiplayerScreen
             UiKit.MakeLabel(panel, status, 230f, y - 34f, 220f, 28f, 22f, TextAlignmentOptions.Right, c);
             y -= 76f;
         }
-        for (int i = members.Count; i < 4; i++)
+        for (int i = members.Count; i < SteamLobby.MaxPlayers; i++)
         {
             UiKit.MakeLabel(panel, "Empty slot", 28f, y, 260f, 40f, 26f, TextAlignmentOptions.Left, new Color(1f, 1f, 1f, 0.3f));
             y -= 76f;
         }
 
-        UiKit.MakeButton(panel, "Invite friends", 24f, -420f, 432f, 58f, LobbySteam.OpenInviteDialog, 26f);
+        UiKit.MakeButton(panel, "Invite friends", 24f, -420f, 432f, 58f, SteamLobby.OpenInviteDialog, 26f);
         UiKit.MakeButton(panel, "Copy lobby code", 24f, -490f, 432f, 58f, CopyLobbyCode, 24f);
-        ErrorLine(panel, LeftTop);
+        ErrorLine(panel, -340f);
     }
 
     private static void CopyLobbyCode()
     {
-        GUIUtility.systemCopyBuffer = LobbySteam.LobbyId.ToString();
-        LobbySteam.Error = "";
+        GUIUtility.systemCopyBuffer = SteamLobby.LobbyId.ToString();
+        SteamLobby.Error = "";
         Plugin.Log.LogInfo("Lobby code copied");
     }
 
@@ -557,11 +556,11 @@ public static class MultiplayerScreen
         string text = (GUIUtility.systemCopyBuffer ?? "").Trim();
         if (!ulong.TryParse(text, out ulong id))
         {
-            LobbySteam.Error = "Clipboard doesn't contain a lobby code.";
+            SteamLobby.Error = "Clipboard doesn't contain a lobby code.";
             // force a rebuild so the message shows
             _shownKey = null;
             return;
         }
-        LobbySteam.Join(id);
+        SteamLobby.Join(id);
     }
 }
