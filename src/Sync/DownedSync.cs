@@ -71,7 +71,7 @@ public static class DownedSync
 
         Downed = true;
         // The stage is recorded so that a changed stage index in Tick revives you.
-        _stageAtDown = SafeStage(); // a stage change revives you too
+        _stageAtDown = SafeStage();
         _aloneSince = -1f;
         try
         {
@@ -358,16 +358,16 @@ public static class DownedSync
     private static void CheckEveryoneDown(Assets.Scripts.Actors.Player.MyPlayer player)
     {
         // Host alone can't count as a wipe: with no remotes it is never "everyone down".
-        var meDown = Downed && TeammatesInRun() > 0;
+        var allDown = Downed && TeammatesInRun() > 0;
         foreach (var rp in CoopManager.Remotes)
         {
             if (!rp.Downed)
             {
-                meDown = false;
+                allDown = false;
             }
         }
 
-        if (!meDown)
+        if (!allDown)
         {
             _allDownSince = -1;
             return;

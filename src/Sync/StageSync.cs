@@ -256,8 +256,8 @@ public static class StageSync
         string type = final ? "InteractablePortalFinal" : "InteractablePortal";
         BaseInteractable portal = null;
         // Prefers the portal nearest the host's announced position, counting active objects only.
-        foreach (var (st, pos) in _hostPortals)
-            if (st == type) { portal = FindPortal(type, pos, includeHidden: false); break; }
+        foreach (var (hostType, pos) in _hostPortals)
+            if (hostType == type) { portal = FindPortal(type, pos, includeHidden: false); break; }
 
         if (portal == null)
             portal = final
@@ -282,8 +282,8 @@ public static class StageSync
 
         string type = interactable.GetIl2CppType().Name;
         Vector3 pos = interactable.transform.position;
-        foreach (var (st, hostPos) in _hostPortals)
-            if (st == type && (hostPos - pos).sqrMagnitude < 64f) return true;
+        foreach (var (hostType, hostPos) in _hostPortals)
+            if (hostType == type && (hostPos - pos).sqrMagnitude < 64f) return true;
         return false;
     }
 
@@ -322,8 +322,8 @@ public static class StageSync
         if (stage != SafeStage()) return;
 
         bool known = false;
-        foreach (var (st, hostPos) in _hostPortals)
-            if (st == type && (hostPos - pos).sqrMagnitude < 1f) known = true;
+        foreach (var (hostType, hostPos) in _hostPortals)
+            if (hostType == type && (hostPos - pos).sqrMagnitude < 1f) known = true;
         if (!known) _hostPortals.Add((type, pos));
 
         BaseInteractable portal = FindPortal(type, pos, includeHidden: true);

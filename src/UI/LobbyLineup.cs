@@ -127,11 +127,11 @@ public static class LobbyLineup
         _template.SetActive(wasActive);
         go.name = "BonkCoop_Lobby_" + character;
 
-        foreach (var that in go.GetComponentsInChildren<MonoBehaviour>(true))
+        foreach (var script in go.GetComponentsInChildren<MonoBehaviour>(true))
         {
-            string n = that.GetIl2CppType().Name;
+            string n = script.GetIl2CppType().Name;
             // Removed immediately, so they are gone before the clone's Start would run.
-            if (n == "CharacterDisplay" || n == "CharacterSpin" || n == "SpinAroundCharacter") Object.DestroyImmediate(that);
+            if (n == "CharacterDisplay" || n == "CharacterSpin" || n == "SpinAroundCharacter") Object.DestroyImmediate(script);
         }
 
         var pr = go.GetComponent<PlayerRenderer>();

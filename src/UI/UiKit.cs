@@ -336,12 +336,12 @@ public static class UiKit
 
         // Any skinned mesh that did not exist before spawning means the new character brought its
         // own rig; every leftover prefab renderer then goes.
-        var prefabHasRig = false;
+        var hasNewRig = false;
         foreach (var smr in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             if (smr != null && !existing.Contains(smr.Pointer))
             {
-                prefabHasRig = true;
+                hasNewRig = true;
             }
         }
 
@@ -370,7 +370,7 @@ public static class UiKit
             var skinned = r.TryCast<SkinnedMeshRenderer>() != null;
             // With no new rig, only skinned meshes outside the spawned body are removed, so static
             // props stay.
-            if (prefabHasRig || (spawnedBodyParent != null && !r.transform.IsChildOf(spawnedBodyParent) && skinned))
+            if (hasNewRig || (spawnedBodyParent != null && !r.transform.IsChildOf(spawnedBodyParent) && skinned))
             {
                 // Destroy is deferred to the end of the frame, so removed parts still exist until
                 // then.
