@@ -273,7 +273,7 @@ namespace BonkCoop
                 Yaw = visual.eulerAngles.y,
                 Hp = (short)Math.Clamp(hp, 0, short.MaxValue),
                 MaxHp = (short)Math.Clamp(maxHp, 0, short.MaxValue),
-                Flags = (byte)(DownedSync.Downed ? (byte)1 : (byte)0),
+                Flags = (byte)(DownedSync.Downed ? 1 : 0),
             };
 
             // State is sent unreliably because a lost update is replaced 50 ms later.

@@ -70,7 +70,7 @@ public class RemotePlayer
     {
         // A sequence at or below the newest one seen is dropped. LastSeq of 0 means nothing has
         // been accepted yet, so the first packet always gets in.
-        if (seq <= LastSeq && LastSeq != 0) return; // out of order, drop it
+        if (seq <= LastSeq && LastSeq != 0) return;
         LastSeq = seq;
         LastHeard = Time.unscaledTime;
         _buffer.Add(new Snapshot { Time = Time.unscaledTime, Pos = pos, Yaw = yaw });

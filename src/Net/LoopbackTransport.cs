@@ -33,7 +33,7 @@ public class LoopbackTransport : ITransport
     public void Send(byte[] data, bool reliable = false)
     {
         // Reliable packets never come back, so only unreliable traffic is exercised.
-        if (reliable) return; // reliable packets are not looped back
+        if (reliable) return;
         // With LossPercent 25, Next(100) returns 0 to 24 a quarter of the time, and the packet is
         // dropped.
         if (LossPercent > 0 && _rng.Next(100) < LossPercent) return;

@@ -155,7 +155,7 @@ public static class MinimapMarkers
             Net.LogOnce.Warn("Minimap edge arrow: " + e.Message);
             // Record the target even on failure so the pointer comparison matches next frame and
             // this path is not retried every frame.
-            mk.ArrowTarget = target; // don't spin-retry every frame on failure
+            mk.ArrowTarget = target;
         }
     }
 
