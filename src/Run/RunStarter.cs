@@ -127,7 +127,7 @@ public static class RunStarter
     }
     #endregion
 
-    #region Seednum_sequence
+    #region Seed sequence
     /// <summary>
     /// Both counters reset with each new seed, so every client walks the same sequence from the
     /// start of the run.

@@ -55,7 +55,7 @@ public static class SteamLobby
         public bool Picking, IsOwner, IsMe;
     }
 
-    #region State_Callbacks
+    #region Steam callbacks
     /// <summary>
     /// The delegates are kept in static fields alongside the results so they stay referenced for as
     /// long as Steam may invoke them.
@@ -368,7 +368,7 @@ public static class SteamLobby
         Members.Clear();
     }
 
-    #region Member_State
+    #region Members
     private static int _emptyRefreshes;
 
     /// <summary>
