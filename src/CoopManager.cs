@@ -214,7 +214,7 @@ namespace BonkCoop
             }
             catch (Exception e)
             {
-                Net.LogOnce.Warn($"runInBackground: {e.Message}");
+                LogOnce.Warn($"runInBackground: {e.Message}");
             }
         }
 
@@ -304,7 +304,7 @@ namespace BonkCoop
                 {
                     // A packet that fails to parse is logged by its type byte and dropped. The
                     // rest of the queue is still processed.
-                    Net.LogOnce.Error($"Message {(data.Length > 0 ? (int)data[0] : 0)}", e);
+                    LogOnce.Error($"Message {(data.Length > 0 ? (int)data[0] : 0)}", e);
                 }
             }
         }
@@ -562,7 +562,7 @@ namespace BonkCoop
             }
             catch (Exception e)
             {
-                Net.LogOnce.Error("Lobby screen", e);
+                LogOnce.Error("Lobby screen", e);
             }
             EnemySync.LateTick();
             foreach (RemotePlayer remote in _remotes.Values)
@@ -573,7 +573,7 @@ namespace BonkCoop
                 }
                 catch (Exception e)
                 {
-                    Net.LogOnce.Error("Remote late", e);
+                    LogOnce.Error("Remote late", e);
                 }
             }
 
@@ -585,7 +585,7 @@ namespace BonkCoop
             }
             catch (Exception e)
             {
-                Net.LogOnce.Error("Downed late", e);
+                LogOnce.Error("Downed late", e);
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Assets.Scripts.Actors.Player;
 using BonkCoop.Net;
+using BonkCoop.UI;
 using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
@@ -205,7 +206,7 @@ public class RemotePlayer
 
     private GameObject SpawnCharacterModel()
     {
-        var data = BonkCoop.UI.UiKit.FindCharacter(Character);
+        var data = UiKit.FindCharacter(Character);
 
         var me = MyPlayer.Instance;
         if (data == null) { Plugin.Log.LogWarning($"No model for {DisplayName}: unknown character '{Character}'"); return null; }
@@ -249,7 +250,7 @@ public class RemotePlayer
                 // The copy is cut off from the local player's movement, so it doesn't mirror your own
                 // motion.
                 _renderer.playerMovement = null;
-                BonkCoop.UI.UiKit.DressModel(go, _renderer, data, BonkCoop.UI.UiKit.FindSkin(Skin));
+                UiKit.DressModel(go, _renderer, data, UiKit.FindSkin(Skin));
             }
             else Plugin.Log.LogWarning($"Model copy for {DisplayName} has no character renderer");
         }

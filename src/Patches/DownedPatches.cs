@@ -1,3 +1,6 @@
+using Assets.Scripts.Actors.Player;
+using Assets.Scripts.Inventory__Items__Pickups;
+using Assets.Scripts.Inventory__Items__Pickups.Weapons;
 using HarmonyLib;
 using BonkCoop.Sync;
 
@@ -9,8 +12,8 @@ namespace BonkCoop.Patches;
 /// player from taking damage.
 /// </summary>
 
-[HarmonyPatch(typeof(Assets.Scripts.Inventory__Items__Pickups.PlayerHealth),
-              nameof(Assets.Scripts.Inventory__Items__Pickups.PlayerHealth.PlayerDied))]
+[HarmonyPatch(typeof(PlayerHealth),
+              nameof(PlayerHealth.PlayerDied))]
 public static class PlayerDiedPatch
 {
     /// <summary>
@@ -21,13 +24,13 @@ public static class PlayerDiedPatch
         if (DownedSync.Downed) return false;
         if (!DownedSync.ShouldIntercept) return true;
         // Going down replaces the death: returning false skips the game's own method.
-        DownedSync.GoDown(Assets.Scripts.Actors.Player.MyPlayer.Instance);
+        DownedSync.GoDown(MyPlayer.Instance);
         return false;
     }
 }
 
-[HarmonyPatch(typeof(Assets.Scripts.Inventory__Items__Pickups.PlayerHealth),
-              nameof(Assets.Scripts.Inventory__Items__Pickups.PlayerHealth.KillPlayer))]
+[HarmonyPatch(typeof(PlayerHealth),
+              nameof(PlayerHealth.KillPlayer))]
 public static class KillPlayerPatch
 {
     /// <summary>
@@ -37,7 +40,7 @@ public static class KillPlayerPatch
     {
         if (DownedSync.Downed) return false;
         if (!DownedSync.ShouldIntercept) return true;
-        DownedSync.GoDown(Assets.Scripts.Actors.Player.MyPlayer.Instance);
+        DownedSync.GoDown(MyPlayer.Instance);
         return false;
     }
 }
@@ -53,13 +56,13 @@ public static class GameManagerDiedPatch
     {
         if (DownedSync.Downed) return false;
         if (!DownedSync.ShouldIntercept) return true;
-        DownedSync.GoDown(Assets.Scripts.Actors.Player.MyPlayer.Instance);
+        DownedSync.GoDown(MyPlayer.Instance);
         return false;
     }
 }
 
-[HarmonyPatch(typeof(Assets.Scripts.Inventory__Items__Pickups.PlayerHealth),
-              nameof(Assets.Scripts.Inventory__Items__Pickups.PlayerHealth.CanTakeDamage))]
+[HarmonyPatch(typeof(PlayerHealth),
+              nameof(PlayerHealth.CanTakeDamage))]
 public static class DownedNoDamagePatch
 {
     /// <summary>
@@ -79,16 +82,16 @@ public static class DownedNoMovePatch
 }
 
 // A downed player doesn't use their weapons.
-[HarmonyPatch(typeof(Assets.Scripts.Inventory__Items__Pickups.Weapons.WeaponBase),
-              nameof(Assets.Scripts.Inventory__Items__Pickups.Weapons.WeaponBase.Use))]
+[HarmonyPatch(typeof(WeaponBase),
+              nameof(WeaponBase.Use))]
 public static class DownedNoAttackPatch
 {
     static bool Prefix() => !DownedSync.Downed;
 }
 
 // A downed player's weapon inventory doesn't tick.
-[HarmonyPatch(typeof(Assets.Scripts.Inventory__Items__Pickups.Weapons.WeaponInventory),
-              nameof(Assets.Scripts.Inventory__Items__Pickups.Weapons.WeaponInventory.Tick))]
+[HarmonyPatch(typeof(WeaponInventory),
+              nameof(WeaponInventory.Tick))]
 public static class DownedNoWeaponsPatch
 {
     static bool Prefix() => !DownedSync.Downed;

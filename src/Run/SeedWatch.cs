@@ -14,11 +14,11 @@ public static class SeedWatch
     /// <summary>If the host set a run seed, write it back to the map seed.</summary>
     public static void ForceNow()
     {
-        if (!Run.RunStarter.UseSharedSeed) return;
+        if (!RunStarter.UseSharedSeed) return;
         Plugin.Log.LogInfo($"[seed] before force: {MapGenerationController.mapSeed}");
-        MapGenerationController.mapSeed = Run.RunStarter.SharedSeed;
+        MapGenerationController.mapSeed = RunStarter.SharedSeed;
         // Updating _last stops Tick from logging the forced value as a change.
-        _last = Run.RunStarter.SharedSeed;
+        _last = RunStarter.SharedSeed;
     }
 
     public static void Tick()

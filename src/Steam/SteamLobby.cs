@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BonkCoop.Run;
 using HarmonyLib;
 using Steamworks;
 using UnityEngine;
@@ -152,7 +153,7 @@ public static class SteamLobby
         Members.Clear();
         _emptyRefreshes = 0;
         // Clearing the seed makes later maps use normal single-player randomness again.
-        BonkCoop.Run.RunStarter.ClearSeed();
+        RunStarter.ClearSeed();
         Plugin.Log.LogInfo("Left lobby");
     }
 
@@ -348,7 +349,7 @@ public static class SteamLobby
         LobbyId = lobby;
         State = LobbyState.InLobby;
         // A run already in progress counts as seen.
-        BonkCoop.Run.RunStarter.OnJoinedLobby(SteamMatchmaking.GetLobbyData(new CSteamID(lobby), "start"));
+        RunStarter.OnJoinedLobby(SteamMatchmaking.GetLobbyData(new CSteamID(lobby), "start"));
         // Start unready, announce, and force a refresh/accept poll.
         SetReady(false);
         SetCharacter(MyCharacter, MySkin);
@@ -380,7 +381,7 @@ public static class SteamLobby
         CSteamID lobby = new(LobbyId);
         CSteamID owner = SteamMatchmaking.GetLobbyOwner(lobby);
         IsHost = owner.m_SteamID == MyId;
-        BonkCoop.Run.RunStarter.CheckStart(SteamMatchmaking.GetLobbyData(lobby, "start"));
+        RunStarter.CheckStart(SteamMatchmaking.GetLobbyData(lobby, "start"));
 
         // Only poll members while connected; a start handled above may have left the lobby.
         if (State != LobbyState.InLobby) return;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Assets.Scripts.Actors.Player;
 using BonkCoop.Net;
 using BonkCoop.Steam;
 using BonkCoop.UI;
@@ -62,7 +63,7 @@ public static class DownedSync
 
     // ---------------------------------------------------------------- my side
 
-    public static void GoDown(Assets.Scripts.Actors.Player.MyPlayer player)
+    public static void GoDown(MyPlayer player)
     {
         if (Downed)
         {
@@ -88,7 +89,7 @@ public static class DownedSync
         Plugin.Log.LogInfo("Went down (teammates still alive)");
     }
 
-    private static void Hold(Assets.Scripts.Actors.Player.MyPlayer player)
+    private static void Hold(MyPlayer player)
     {
         try
         {
@@ -115,7 +116,7 @@ public static class DownedSync
     /// Downed characters lie on their side. The model stands up again when
     /// you're back.
     /// </summary>
-    private static void LieDown(Assets.Scripts.Actors.Player.MyPlayer player, bool down)
+    private static void LieDown(MyPlayer player, bool down)
     {
         try
         {
@@ -156,7 +157,7 @@ public static class DownedSync
     /// Keeps the downed model lying down exactly where we froze the player;
     /// the pose has to be applied again every frame until it's gone.
     /// </summary>
-    public static void LateTick(Assets.Scripts.Actors.Player.MyPlayer player)
+    public static void LateTick(MyPlayer player)
     {
         if (!Downed || !_lying || player == null)
         {
@@ -177,7 +178,7 @@ public static class DownedSync
         }
     }
 
-    public static void Revive(Assets.Scripts.Actors.Player.MyPlayer player, string by)
+    public static void Revive(MyPlayer player, string by)
     {
         if (!Downed)
         {
@@ -234,7 +235,7 @@ public static class DownedSync
 
     // --------------------------------------------------------------- per tick
 
-    public static void Tick(Assets.Scripts.Actors.Player.MyPlayer player)
+    public static void Tick(MyPlayer player)
     {
         // Cleared every tick; each branch below sets it again if it has something to show.
         PartyHud.CenterText = null;
@@ -305,7 +306,7 @@ public static class DownedSync
     }
 
     /// <summary>Revive channeling: stand next to a downed teammate for 3s.</summary>
-    private static string TickReviving(Assets.Scripts.Actors.Player.MyPlayer player)
+    private static string TickReviving(MyPlayer player)
     {
         string notice = null;
         var me = player.playerRenderer != null
@@ -355,7 +356,7 @@ public static class DownedSync
     }
 
     /// <summary>Host-only: when the entire party is down, the run really ends.</summary>
-    private static void CheckEveryoneDown(Assets.Scripts.Actors.Player.MyPlayer player)
+    private static void CheckEveryoneDown(MyPlayer player)
     {
         // Host alone can't count as a wipe: with no remotes it is never "everyone down".
         var allDown = Downed && TeammatesInRun() > 0;
@@ -392,7 +393,7 @@ public static class DownedSync
         Die(player);
     }
 
-    private static void Die(Assets.Scripts.Actors.Player.MyPlayer player)
+    private static void Die(MyPlayer player)
     {
         // Set before PlayerDied so the death is not intercepted again.
         AllowRealDeath = true;
@@ -413,7 +414,7 @@ public static class DownedSync
 
     public static bool Handle(PacketType type, System.IO.BinaryReader r, ulong from)
     {
-        var player = Assets.Scripts.Actors.Player.MyPlayer.Instance;
+        var player = MyPlayer.Instance;
         switch (type)
         {
             case PacketType.Revive:

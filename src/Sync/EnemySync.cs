@@ -52,9 +52,9 @@ public static partial class EnemySync
     /// <summary>
     /// Pointer lookup matches only the copies registered in OnSpawn and not yet forgotten.
     /// </summary>
-    public static bool IsCopy(Assets.Scripts.Actors.Enemies.Enemy e) => e != null && _copyByPtr.ContainsKey(e.Pointer);
+    public static bool IsCopy(Enemy e) => e != null && _copyByPtr.ContainsKey(e.Pointer);
     // A copy only swings at us when the host's enemy is targeting us.
-    public static bool CopyMayAttack(Assets.Scripts.Actors.Enemies.Enemy e) =>
+    public static bool CopyMayAttack(Enemy e) =>
         !_copyByPtr.TryGetValue(e.Pointer, out var c) || c.TargetsMe;
     // A non-host in a lobby with other members doesn't spawn enemies of its own.
     public static bool BlockLocalSpawns =>

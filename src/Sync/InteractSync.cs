@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Assets.Scripts.Actors.Player;
 using BonkCoop.Net;
 using HarmonyLib;
@@ -34,8 +35,8 @@ public static class InteractSync
 
     public static void PatchAll(Harmony harmony)
     {
-        HarmonyMethod prefix = new(typeof(InteractSync).GetMethod(nameof(Prefix), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
-        HarmonyMethod postfix = new(typeof(InteractSync).GetMethod(nameof(Postfix), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+        HarmonyMethod prefix = new(typeof(InteractSync).GetMethod(nameof(Prefix), BindingFlags.Static | BindingFlags.NonPublic));
+        HarmonyMethod postfix = new(typeof(InteractSync).GetMethod(nameof(Postfix), BindingFlags.Static | BindingFlags.NonPublic));
         HashSet<string> targets = new(HostRun);
         targets.UnionWith(Portals);
         targets.UnionWith(Personal);
@@ -50,7 +51,7 @@ public static class InteractSync
             }
             // Only a public, parameterless Interact declared on the type itself and returning bool
             // fits the prefix and postfix signatures.
-            System.Reflection.MethodInfo interact = type.GetMethod("Interact", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            MethodInfo interact = type.GetMethod("Interact", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             if (interact is null || interact.ReturnType != typeof(bool))
             {
                 continue;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace BonkCoop.UI;
@@ -27,9 +28,9 @@ public static class MinimapMarkers
     private static Assets.Scripts.Camera.MinimapCamera _cam;
     private static float _nextCamLookup;
 
-    private static readonly System.Collections.Generic.Dictionary<ulong, Marker> _markers = new();
-    private static UnityEngine.Mesh _arrowMesh;
-    private static UnityEngine.Shader _shader;
+    private static readonly Dictionary<ulong, Marker> _markers = new();
+    private static Mesh _arrowMesh;
+    private static Shader _shader;
 
     public static Color ColorFor(ulong id)
     {
@@ -84,7 +85,7 @@ public static class MinimapMarkers
                 iconScale = Mathf.Clamp(Mathf.Max(b.x, b.z), 1f, 60f);
             }
 
-            var aliveIds = new System.Collections.Generic.HashSet<ulong>();
+            var aliveIds = new HashSet<ulong>();
             foreach (var rp in CoopManager.Remotes)
             {
                 if (rp.Root == null) continue;
@@ -117,7 +118,7 @@ public static class MinimapMarkers
                 UpdateEdgeArrow(mk, rp.Downed ? rp.Root : null);
             }
 
-            System.Collections.Generic.List<ulong> dead = null;
+            List<ulong> dead = null;
             // Collect stale ids first and remove them afterwards; calling Remove inside this loop
             // would modify the dictionary while it is being enumerated and throw.
             foreach (var id in _markers.Keys)
@@ -241,7 +242,7 @@ public static class MinimapMarkers
     {
         if (_markers.Count == 0) return;
         // Iterate over a copy of the keys, because Remove deletes entries from the dictionary.
-        foreach (var id in new System.Collections.Generic.List<ulong>(_markers.Keys))
+        foreach (var id in new List<ulong>(_markers.Keys))
             Remove(id);
         // Drop the cached camera so the next Tick looks it up again, since the old one may belong
         // to an unloaded scene.
